@@ -6,8 +6,6 @@ using System.Linq;
 using System.Text;
 using Microsoft.Win32;
 using BingoApp.Models;
-using BingoApp.Pdf;
-using BingoApp.Styling;
 
 namespace BingoApp.Views;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using BingoApp.Styling;
 
 namespace BingoApp.Views;
 

@@ -1,0 +1,7 @@
+namespace BingoApp.Models;
+
+public enum LicenseMode
+{
+    Free,
+    Pro
+}
