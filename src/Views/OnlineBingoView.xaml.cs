@@ -18,8 +18,8 @@ namespace BingoApp.Views
 {
     public partial class OnlineBingoView : UserControl
     {
-        private const string ServerUrl = "https://bingo.example";
-        private const string HostKey = "YOUR_HOST_KEY";
+        internal const string ServerUrl = "https://bingo.example";
+        internal const string HostKey = "YOUR_HOST_KEY";
 
         /// <summary>
         /// One static `HttpClient` is shared by all requests of every instance of this view rather

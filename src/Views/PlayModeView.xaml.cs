@@ -95,7 +95,7 @@ public partial class PlayModeView : UserControl
         => MainWindow.Go(new MainMenuView());
 
     private void Offline_Click(object sender, RoutedEventArgs e)
-        => MainWindow.Go(new PlaySetupView(isOnline: false));
+        => MainWindow.Go(new PlaySetupView(enableSemiOffline: false));
 
     private void SemiOffline_Click(object sender, RoutedEventArgs e)
     {
@@ -108,9 +108,9 @@ public partial class PlayModeView : UserControl
                             MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        // Semi-offline reuses the setup screen with isOnline set to true, while Online mode opens
-        // its own view.
-        MainWindow.Go(new PlaySetupView(isOnline: true));
+        // Semi-offline reuses the setup screen with enableSemiOffline set to true, while Online mode
+        // opens its own view.
+        MainWindow.Go(new PlaySetupView(enableSemiOffline: true));
     }
 
     private void Online_Click(object sender, RoutedEventArgs e)
