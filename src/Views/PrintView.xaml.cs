@@ -253,7 +253,7 @@ namespace BingoApp.Views
             }
         }
 
-        private static string SanitizeFileName(string name)
+        internal static string SanitizeFileName(string name)
         {
             // Each invalid character becomes '_', so "A/B" turns into "A_B". A blank result
             // becomes "CyroMex".
