@@ -34,6 +34,25 @@ public class PdfExportServiceTests
     }
 
     [Fact]
+    public void Export_RowsThatDoNotFitOnAPage_MoveWholeToTheNextPageAboveItsFooter()
+    {
+        // Default design: 2 × 4 tickets a page, but only three rows of cards fit on A4.
+        var set = new TicketGenerator(5).GenerateSet("Kermis", 9, LotCodeMode.SerialCodesOnTicket, 1, "TR1104");
+        var path = TempPdf();
+
+        PdfExportService.Export(set, new DesignPreset(), 0, path);
+
+        using var pdf = PdfDocument.Open(path);
+        var words = pdf.GetPages().SelectMany(p => p.GetWords().Select(w => (Page: p.Number, Word: w))).ToList();
+        foreach (var t in set.Tickets)
+        {
+            var code = Assert.Single(words, w => w.Word.Text == t.LotCode);
+            var footer = Assert.Single(words, w => w.Page == code.Page && w.Word.Text == "Kermis");
+            Assert.True(code.Word.BoundingBox.Bottom > footer.Word.BoundingBox.Top, t.LotCode + " lies under the footer");
+        }
+    }
+
+    [Fact]
     public void Export_FreeLayout_ShowsTicketNumberAndLotCodeElements()
     {
         var set = new TicketGenerator(3).GenerateSet("Herbst", 2, LotCodeMode.SerialCodesOnTicket);

@@ -49,7 +49,11 @@ public sealed class Document
     }
 }
 
-/// <summary>One page: the footer sits at the bottom of the margin box, the content fills the rest (clipped).</summary>
+/// <summary>
+/// One page: the footer sits at the bottom of the margin box, the content fills the rest. Items
+/// of a content column that don't fit go on to new pages with the same settings; what still
+/// doesn't fit on a page of its own is clipped.
+/// </summary>
 public sealed class PageDescriptor
 {
     private PageSize _size = PageSizes.A4;
@@ -65,19 +69,29 @@ public sealed class PageDescriptor
 
     internal void Render(Canvas c)
     {
-        c.NewPage(_size.Width, _size.Height);
-        c.Default = _style;
-        float x = _margin, top = _margin, w = _size.Width - 2 * _margin, bottom = _size.Height - _margin;
-        float fh = Math.Min(_footer.Measure(c, w, bottom - top).H, bottom - top);
-        Clipped(c, _footer, x, bottom - fh, w, fh);
-        Clipped(c, _content, x, top, w, bottom - fh - top);
+        var column = _content.Child as ColumnNode;
+        int next = 0;
+        do
+        {
+            c.NewPage(_size.Width, _size.Height);
+            c.Default = _style;
+            float x = _margin, top = _margin, w = _size.Width - 2 * _margin, bottom = _size.Height - _margin;
+            float fh = Math.Min(_footer.Measure(c, w, bottom - top).H, bottom - top);
+            Clipped(c, x, bottom - fh, w, fh, () => _footer.Draw(c, x, bottom - fh, w, fh));
+            Clipped(c, x, top, w, bottom - fh - top, () =>
+            {
+                if (column != null) next = column.DrawFrom(c, next, x, top, w, bottom - fh - top);
+                else _content.Draw(c, x, top, w, bottom - fh - top);
+            });
+        }
+        while (column != null && next < column.Items.Count);
     }
 
-    private static void Clipped(Canvas c, Slot slot, float x, float y, float w, float h)
+    private static void Clipped(Canvas c, float x, float y, float w, float h, Action draw)
     {
         c.Save();
         c.Clip(x, y, w, h);
-        slot.Draw(c, x, y, w, h);
+        draw();
         c.Restore();
     }
 }

@@ -108,15 +108,24 @@ internal sealed class ColumnNode : Node
         return new(maxW, used);
     }
 
-    public override void Draw(Canvas c, float x, float y, float w, float h)
+    public override void Draw(Canvas c, float x, float y, float w, float h) => DrawFrom(c, 0, x, y, w, h);
+
+    /// <summary>
+    /// Draws the items from <paramref name="first"/> on while they fit in the box (the first one
+    /// always) and returns the index of the first item left for the next page.
+    /// </summary>
+    public int DrawFrom(Canvas c, int first, float x, float y, float w, float h)
     {
         float cy = y;
-        foreach (var item in Items)
+        int i = first;
+        for (; i < Items.Count; i++)
         {
-            float ih = item.Measure(c, w, Math.Max(0, y + h - cy)).H;
-            item.Draw(c, x, cy, w, ih);
+            float ih = Items[i].Measure(c, w, Math.Max(0, y + h - cy)).H;
+            if (i > first && cy + ih > y + h + 0.01f) break;
+            Items[i].Draw(c, x, cy, w, ih);
             cy += ih + Spacing;
         }
+        return i;
     }
 }
 
@@ -207,7 +216,7 @@ internal sealed class Span
     public TextStyle Style = new();
 }
 
-/// <summary>Spans laid out in lines, wrapped at spaces; a word longer than the line overflows it.</summary>
+/// <summary>Spans laid out in lines, wrapped at spaces; a word longer than the line is broken where the line ends.</summary>
 internal sealed partial class TextNode : Node
 {
     public readonly List<Span> Spans = new();
@@ -226,11 +235,12 @@ internal sealed partial class TextNode : Node
         {
             var (font, size, colour) = c.Resolve(span.Style);
             foreach (Match m in Tokens().Matches(c.Clean(font, span.Text)))
+            foreach (var token in Broken(c, font, size, m.Value, w))
             {
-                float full = c.Width(font, size, m.Value), trimmed = c.Width(font, size, m.Value.TrimEnd());
+                float full = c.Width(font, size, token), trimmed = c.Width(font, size, token.TrimEnd());
                 if (cur.Pieces.Count > 0 && cur.W + trimmed > w + 0.01f) { lines.Add(cur); cur = new Line(); }
                 if (cur.Pieces.Count == 0 && trimmed == 0 && lines.Count > 0) continue; // no spaces at a wrapped line's start
-                cur.Pieces.Add(new(m.Value, font, size, colour, full));
+                cur.Pieces.Add(new(token, font, size, colour, full));
                 cur.Trimmed = cur.W + trimmed;
                 cur.W += full;
                 cur.H = Math.Max(cur.H, size * 1.2f);
@@ -239,6 +249,19 @@ internal sealed partial class TextNode : Node
         }
         if (cur.Pieces.Count > 0) lines.Add(cur);
         return lines;
+    }
+
+    /// <summary>Splits a word wider than the line into parts that fit it, one character at the least.</summary>
+    private static IEnumerable<string> Broken(Canvas c, Standard14Font font, float size, string token, float w)
+    {
+        while (token.TrimEnd().Length > 1 && c.Width(font, size, token.TrimEnd()) > w + 0.01f)
+        {
+            int n = 1;
+            while (c.Width(font, size, token[..(n + 1)]) <= w + 0.01f) n++;
+            yield return token[..n];
+            token = token[n..];
+        }
+        yield return token;
     }
 
     public override Size Measure(Canvas c, float w, float h)
