@@ -103,6 +103,10 @@ public class OnlineHostClient : IDisposable
         // inner loop joins until EndOfMessage.
         var buffer = new byte[8192];
         var sb = new StringBuilder();
+        // One decoder for the whole stream keeps a multi-byte character that is split between two
+        // chunks whole.
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         try
         {
             while (!ct.IsCancellationRequested && _ws?.State == WebSocketState.Open)
@@ -121,7 +125,7 @@ public class OnlineHostClient : IDisposable
                         ScheduleReconnect();
                         return;
                     }
-                    sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                 } while (!result.EndOfMessage);
                 // ProcessMessage swallows its own errors, so a malformed message is dropped
                 // without ending the loop.
@@ -187,6 +191,7 @@ public class OnlineHostClient : IDisposable
         // Returns true whenever the server answered with ok true, even if the body below cannot be
         // turned into an OnNumberDrawn event.
         var (ok, result) = await HttpPostWithBodyAsync("/draw");
+        using var _ = result;
         if (!ok) return false;
         try
         {
@@ -207,6 +212,7 @@ public class OnlineHostClient : IDisposable
     public async Task<bool> NextRoundAsync()
     {
         var (ok, result) = await HttpPostWithBodyAsync("/next-round");
+        using var _ = result;
         if (!ok) return false;
         try
         {
@@ -269,7 +275,11 @@ public class OnlineHostClient : IDisposable
     }
 
     private async Task<bool> HttpPostAsync(string path, object? payload = null)
-        => (await HttpPostWithBodyAsync(path, payload)).ok;
+    {
+        var (ok, result) = await HttpPostWithBodyAsync(path, payload);
+        result.Dispose();
+        return ok;
+    }
 
     private async Task SendJsonAsync(object obj)
     {

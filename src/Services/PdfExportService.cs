@@ -128,6 +128,8 @@ public static class PdfExportService
                         // Connected sheets always use a fixed 6pt gap and ignore TicketSpacing.
                         float gap = preset.ConnectedSheet ? 6f : (float)preset.TicketSpacing;
                         col.Spacing(gap);
+                        // Width of one ticket column inside the page margins.
+                        float columnWidth = (PageSizes.A4.Width - 2 * 24 - gap * (cols - 1)) / cols;
 
                         for (int i = 0; i < group.Count; i += cols)
                         {
@@ -144,7 +146,7 @@ public static class PdfExportService
                                             RenderTicket(c, ticket, preset,
                                                 headerBg, headerText,
                                                 cardBg, cellBg, cellBorder, numberText, accent, font,
-                                                imageBytes));
+                                                imageBytes, columnWidth));
                                     }
                                     else
                                     {
@@ -177,12 +179,12 @@ public static class PdfExportService
         IContainer container, BingoTicket ticket, DesignPreset preset,
         Color headerBg, Color headerText, Color cardBg, Color cellBg,
         Color cellBorder, Color numberText, Color accent, string font,
-        byte[]? imageBytes)
+        byte[]? imageBytes, float columnWidth)
     {
         // Free layout is used only when it has elements; otherwise the fixed card is drawn.
         if (preset.FreeLayout && preset.Elements.Count > 0)
         {
-            RenderFreeTicket(container, ticket, preset, cardBg, cellBg, cellBorder, numberText, font, imageBytes);
+            RenderFreeTicket(container, ticket, preset, cardBg, cellBg, cellBorder, numberText, font, imageBytes, columnWidth);
             return;
         }
 
@@ -318,16 +320,17 @@ public static class PdfExportService
     // CardHeightScale/CardAspect), and places every element on its own
     // layer, offset by PaddingTop/PaddingLeft.
     //
-    // Caveat: font sizes are scaled by ~0.83 so printed text matches the
-    // proportions seen in the designer.
+    // Caveat: font sizes are scaled by card width / 300 (~0.83 on a 250pt
+    // card) so printed text matches the proportions seen in the designer.
     private static void RenderFreeTicket(
         IContainer container, BingoTicket ticket, DesignPreset preset,
         Color cardBg, Color cellBg, Color cellBorder, Color numberText,
-        string font, byte[]? imageBytes)
+        string font, byte[]? imageBytes, float columnWidth)
     {
-        // The card is 250pt wide with height = width / CardAspect.
-        const float fontScale = 250f / 300f;
-        float cardWpt = 250f;
+        // The card is 250pt wide, or as wide as its column less the cut frame where that is
+        // narrower (three columns on A4), with height = width / CardAspect.
+        float cardWpt = Math.Min(250f, columnWidth - (preset.ShowCutLines ? 14f : 0f));
+        float fontScale = cardWpt / 300f;
         // Aspect is floored at 0.5, so the base height is at most 500pt. For example, an aspect of
         // 2.5 gives 100pt, and a height scale of 1.2 then gives 120pt.
         float cardHpt = cardWpt / (float)Math.Max(0.5, preset.CardAspect);
@@ -390,7 +393,8 @@ public static class PdfExportService
 
                         if (elem.Type == DesignElementType.Grid)
                         {
-                            RenderFreeGrid(box, ticket, preset, cellBg, cellBorder, numberText);
+                            // Numbers shrink with a card narrower than 250pt, so they still fit their cells.
+                            RenderFreeGrid(box, ticket, preset, cellBg, cellBorder, numberText, cardWpt / 250f);
                         }
                         else if (elem.Type == DesignElementType.Image)
                         {
@@ -446,7 +450,7 @@ public static class PdfExportService
 
     private static void RenderFreeGrid(
         IContainer container, BingoTicket ticket, DesignPreset preset,
-        Color cellBg, Color cellBorder, Color numberText)
+        Color cellBg, Color cellBorder, Color numberText, float numberScale)
     {
         container.Table(table =>
         {
@@ -469,7 +473,7 @@ public static class PdfExportService
                         table.Cell().Border(0.6f).BorderColor(cellBorder)
                              .Background(cellBg).MinHeight(16)
                              .AlignCenter().AlignMiddle()
-                             .Text(num.ToString()).FontSize((float)Math.Max(8d, preset.NumberFontSize * 0.7))
+                             .Text(num.ToString()).FontSize((float)Math.Max(8d, preset.NumberFontSize * 0.7) * numberScale)
                              .Bold().FontColor(numberText);
                     }
                 }

@@ -186,7 +186,11 @@ public class StorageService
         return s != null && s.HasProgress;
     }
 
-    public List<GameRecord> LoadHistory()
+    /// <summary>
+    /// A missing or invalid file gives an empty list. A file that exists but can't be read (locked,
+    /// no access) does too, unless throwOnReadError asks for that error.
+    /// </summary>
+    public List<GameRecord> LoadHistory(bool throwOnReadError = false)
     {
         try
         {
@@ -196,15 +200,17 @@ public class StorageService
                 return JsonSerializer.Deserialize<List<GameRecord>>(json, JsonOpts) ?? new();
             }
         }
-        catch { }
+        catch (Exception e) when (!throwOnReadError || e is JsonException) { }
         return new List<GameRecord>();
     }
 
     public void AddHistoryRecord(GameRecord record)
     {
-        // If the history file cannot be read, this list starts empty and the save below replaces
-        // the file with just this record.
-        var list = LoadHistory();
+        // If the history file exists but can't be read just now, it is kept as it is and this
+        // record is not saved, rather than replacing the whole history with this one record.
+        List<GameRecord> list;
+        try { list = LoadHistory(throwOnReadError: true); }
+        catch { return; }
         list.Insert(0, record);
         // The newest record sits at index 0, so trimming to 1000 drops the oldest.
         if (list.Count > 1000) list = list.Take(1000).ToList();

@@ -69,6 +69,9 @@ public class UpdateService
     {
         if (string.IsNullOrWhiteSpace(update.DownloadUrl))
             throw new InvalidOperationException("Kein Download-Link vorhanden.");
+        // Ohne SHA-256-Prüfsumme lässt sich der Download nicht verifizieren, also wird er nicht geladen.
+        if (string.IsNullOrWhiteSpace(update.Checksum))
+            throw new InvalidOperationException("Keine Checksum vorhanden.");
 
         var tempDir = Path.Combine(Path.GetTempPath(), "CyroMexUpdate");
         Directory.CreateDirectory(tempDir);
@@ -197,7 +200,7 @@ Start-Sleep -Milliseconds 600
 $status.Text = 'Dateien werden kopiert...'
 $form.Refresh(); [System.Windows.Forms.Application]::DoEvents()
 try {{
-    Copy-Item -Path (Join-Path '{PsQuote(extractDir)}' '*') -Destination '{PsQuote(targetDir)}' -Recurse -Force
+    Copy-Item -Path (Join-Path '{PsQuote(extractDir)}' '*') -Destination '{PsQuote(targetDir)}' -Recurse -Force -ErrorAction Stop
 }} catch {{
     $status.Text = 'Fehler beim Kopieren: ' + $_.Exception.Message
     $form.Refresh(); Start-Sleep -Seconds 4

@@ -78,4 +78,24 @@ public class PdfExportServiceTests
             Assert.Contains(t.LotCode!, text);
         }
     }
+
+    [Fact]
+    public void Export_FreeLayoutInThreeColumns_KeepsEveryCardInsideThePage()
+    {
+        var set = new TicketGenerator(4).GenerateSet("Winter", 3, LotCodeMode.WithoutLotCode);
+        var preset = new DesignPreset
+        {
+            FreeLayout = true, ColumnsPerPage = 3, RowsPerPage = 1,
+            Elements = { new DesignElement { Type = DesignElementType.Grid, X = 0.05, Y = 0.25, W = 0.9 } },
+        };
+        var path = TempPdf();
+
+        PdfExportService.Export(set, preset, 0, path);
+
+        using var pdf = PdfDocument.Open(path);
+        var page = pdf.GetPage(1);
+        var gridWords = page.GetWords().Where(w => w.Text.All(char.IsDigit)).ToList();
+        Assert.Equal(set.Tickets.Sum(t => t.AllNumbers().Count()), gridWords.Count);
+        Assert.All(gridWords, w => Assert.True(w.BoundingBox.Right <= page.Width - 24, w.Text + " lies outside the page"));
+    }
 }

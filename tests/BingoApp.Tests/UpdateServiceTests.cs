@@ -18,7 +18,7 @@ public class UpdateServiceTests
         => Assert.Equal(expected, UpdateService.IsNewer(candidate, current));
 
     [Fact]
-    public async Task Download_KeepsAMatchingFile_AndDeletesOneWithAWrongChecksum()
+    public async Task Download_KeepsAMatchingFile_AndRefusesOneWithAWrongOrNoChecksum()
     {
         var payload = RandomNumberGenerator.GetBytes(200_000);
         using var listener = Serve(payload, out var url);
@@ -37,6 +37,13 @@ public class UpdateServiceTests
         update.Checksum = new string('0', 64);
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.DownloadAsync(update, null));
         Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "CyroMexUpdate", "CyroMex-9.9.2.zip")));
+
+        update.Version = "9.9.3";
+        update.Checksum = null;
+        var noChecksumZip = Path.Combine(Path.GetTempPath(), "CyroMexUpdate", "CyroMex-9.9.3.zip");
+        File.Delete(noChecksumZip);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.DownloadAsync(update, null));
+        Assert.False(File.Exists(noChecksumZip));
     }
 
     /// <summary>Serves the bytes on 127.0.0.1 to every request until disposed.</summary>
