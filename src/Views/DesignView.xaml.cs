@@ -625,7 +625,7 @@ public partial class DesignView : UserControl
         }
         var preset = res.Preset;
         // nie eingebaute/gleichnamige überschreiben
-        if (BuiltInDesigns.IsBuiltIn(preset.Name)
+        while (BuiltInDesigns.IsBuiltIn(preset.Name)
             || t.Storage.LoadAllPresets().Any(p => p.Name == preset.Name))
             preset.Name = preset.Name.TrimStart('★', ' ') + " (Import)";
         t.Storage.SavePreset(preset);

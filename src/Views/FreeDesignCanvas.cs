@@ -161,7 +161,8 @@ public class FreeDesignCanvas : Border
         _resizeStart = e.GetPosition(_canvas);
         _origW = el.W;
         _origFont = el.FontSize;
-        fe.CaptureMouse();
+        // The capture goes to this border, which each redraw keeps, not to the handle it replaces.
+        CaptureMouse();
         // Keeps the press from also reaching this border's handlers.
         e.Handled = true;
     }
@@ -349,9 +350,10 @@ public class FreeDesignCanvas : Border
             // Width stays between 0.08 and 1.0.
             double newW = Math.Clamp(_origW + dx, 0.08, 1.0);
             _resizeEl.W = newW;
-            // Text-like elements scale their font with the width, clamped to 6–80. Example: W 0.4
-            // → 0.5 turns font 12 into 15. The _origW check avoids dividing by zero.
-            if (_resizeEl.Type != DesignElementType.Grid && _resizeEl.Type != DesignElementType.Image && _origW > 0)
+            // Every element but the grid scales its font with the width, clamped to 6–80 (an image is
+            // three times its font size tall). Example: W 0.4 → 0.5 turns font 12 into 15. The
+            // _origW check avoids dividing by zero.
+            if (_resizeEl.Type != DesignElementType.Grid && _origW > 0)
                 _resizeEl.FontSize = Math.Clamp(_origFont * (newW / _origW), 6, 80);
             // Full redraw on every move so the adorner and handle follow the new width.
             Render(_preset, _ticket, _cardW);
@@ -389,8 +391,7 @@ public class FreeDesignCanvas : Border
         if (_resizeEl != null)
         {
             ReleaseMouseCapture();
-            // The resize capture is held by the handle, not by this border, so the global capture
-            // is cleared as well.
+            // The resize capture is held by this border; the global capture is cleared as well.
             System.Windows.Input.Mouse.Capture(null);
             _resizeEl = null;
             Render(_preset, _ticket, _cardW);

@@ -462,8 +462,8 @@ namespace BingoApp.Views
 
         private async void StartGame_Click(object sender, RoutedEventArgs e)
         {
-            // The view switches to the game before the start request is sent. A failed request is
-            // not shown to the host.
+            // The view switches to the game before the start request is sent. A failed request or
+            // an error status brings the waiting room back with a warning, so the host can start again.
             _gameStarted = true;
             WaitScroll.Visibility = Visibility.Collapsed;
             GameScroll.Visibility = Visibility.Visible;
@@ -482,9 +482,18 @@ namespace BingoApp.Views
                 using var req = new HttpRequestMessage(HttpMethod.Post, _serverUrl + "/api/lobby/" + _lobbyCode + "/start");
                 req.Headers.Add("X-Host-Key", HostKey);
                 req.Headers.Add("X-Host-Token", _hostToken);
-                await _http.SendAsync(req);
+                using var res = await _http.SendAsync(req);
+                res.EnsureSuccessStatusCode();
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                _gameStarted = false;
+                GameScroll.Visibility = Visibility.Collapsed;
+                WaitScroll.Visibility = Visibility.Visible;
+                UpdatePlayerLists();
+                MessageBox.Show(AppState.Current.T("Online.TestFail") + " " + ex.Message, "CyroMex",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         // State polling backup: if a WebSocket push is lost, the 2s poll restores
@@ -874,9 +883,11 @@ namespace BingoApp.Views
 
         private void FlashCopyBtn(Button btn)
         {
-            var original = btn.Content;
+            // The content from before the first flash is kept in Tag, so a second click during the
+            // flash still restores the button text and not the "Copied" text.
+            var original = btn.Tag ??= btn.Content;
             btn.Content = "✓ " + AppState.Current.T("Common.Copied");
-            // Restores the content captured at the moment of the click after 1.5 s.
+            // Restores that content after 1.5 s.
             var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
             timer.Tick += (_, _) => { timer.Stop(); btn.Content = original; };
             timer.Start();

@@ -240,6 +240,8 @@ namespace BingoApp.Views
                 _bridge = new BingoApp.Services.SemiOfflineBridge();
                 bool makePublic = PublicChk.IsChecked == true;
                 await _bridge.CreateLobbyAsync(makePublic);
+                // Leaving the screen during the await has disposed the bridge; nothing is left to show.
+                if (_bridge == null) return;
                 // Public or private is chosen when the lobby is created, so the checkbox stays
                 // locked until the lobby is closed.
                 PublicChk.IsEnabled = false;
@@ -280,13 +282,11 @@ namespace BingoApp.Views
                     }
                 }
                 catch { }
+                if (_bridge == null) return;
 
                 BingoApp.Services.StreamerBlurService.Apply(PreLobbySensitiveArea, PreLobbySensitiveContent);
 
-                // Dispatcher.Invoke rebuilds the player list on the UI thread, whichever thread
-                // raises the event.
-                _bridge.OnPlayersChanged += list =>
-                    Dispatcher.Invoke(() => RenderLobbyPlayers(list));
+                _bridge.OnPlayersChanged += Bridge_PlayersChanged;
 
             OpenLobbyBtn.Content = "✕ " + AppState.Current.T("Play.CloseLobby");
             OpenLobbyBtn.IsEnabled = true;
@@ -304,6 +304,11 @@ namespace BingoApp.Views
                 StartBtn.IsEnabled = false;
             }
         }
+
+        // Dispatcher.Invoke rebuilds the player list on the UI thread, whichever thread raises the
+        // event. Start_Click removes this handler when the bridge goes to the game.
+        private void Bridge_PlayersChanged(List<BingoApp.Services.SemiOfflineBridge.PlayerInfo> list) =>
+            Dispatcher.Invoke(() => RenderLobbyPlayers(list));
 
         private void RenderLobbyPlayers(List<BingoApp.Services.SemiOfflineBridge.PlayerInfo> list)
         {
@@ -368,8 +373,9 @@ namespace BingoApp.Views
         /// <summary>Visar tillfälligt "✓ Kopierat!" på knappen, återställer efter 1.5s.</summary>
         private void FlashCopyFeedback(Button btn, string originalIcon)
         {
-            // The current content is captured so the button text can be restored after the flash.
-            var originalContent = btn.Content;
+            // The content from before the first flash is kept in Tag, so a second click during the
+            // flash still restores the button text and not the "Copied" text.
+            var originalContent = btn.Tag ??= btn.Content;
             btn.Content = "✓ " + AppState.Current.T("Common.Copied");
             var timer = new System.Windows.Threading.DispatcherTimer
             {
@@ -415,11 +421,14 @@ namespace BingoApp.Views
                 // twice.
                 StartBtn.IsEnabled = false;
                 await _bridge.StartGameAsync();
+                // Leaving the screen during the await has disposed the lobby: no game starts.
+                if (_bridge == null) return;
                 // Clearing _bridge before navigating keeps the Unloaded handler from disposing a
                 // lobby that PlayGameView now owns; swapping these two steps would close the live
                 // lobby.
                 var live = _bridge;
                 _bridge = null;
+                live.OnPlayersChanged -= Bridge_PlayersChanged;
                 // A copy of the exclusions is passed, so the game does not see later changes to
                 // this screen's set.
                 MainWindow.Go(new PlayGameView(set, mode, null, new HashSet<string>(_excluded), true, live));

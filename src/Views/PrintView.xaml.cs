@@ -53,6 +53,7 @@ namespace BingoApp.Views
 
         private void Range_Changed(object sender, System.Windows.RoutedEventArgs e)
         {
+            RefreshPreview();
             UpdateRangeInfo();
         }
 
@@ -93,9 +94,9 @@ namespace BingoApp.Views
             var presets = s.Storage.LoadAllPresets();
             DesignCombo.ItemsSource = presets;
             // With no sets, only the print button is disabled. The test print and PDF paths return
-            // on a null CurrentSet.
+            // on a null CurrentSet. A later reload with sets undoes both.
             if (sets.Count == 0) { NoSetText.Visibility = System.Windows.Visibility.Visible; PrintBtn.IsEnabled = false; }
-            else SetCombo.SelectedIndex = 0;
+            else { SetCombo.SelectedIndex = 0; NoSetText.Visibility = System.Windows.Visibility.Collapsed; PrintBtn.IsEnabled = true; }
             // The last used design is found by name. If it is no longer there, the first preset is
             // used.
             int presetIdx = 0;
@@ -270,8 +271,8 @@ namespace BingoApp.Views
         {
             var doc = new System.Windows.Documents.FixedDocument();
             double margin = 28;
-            int colsUsed = 2;
-            // The width always assumes two tickets side by side, whatever perPage is. Example:
+            int colsUsed = perPage == 9 ? 3 : 2;
+            // Two tickets side by side, or three at 9 per page (3 × 3, as in the preview). Example:
             // pageW 793 gives (793 − 56) / 2 = 368.5, and each ticket is built 16 narrower, at
             // 352.5.
             double ticketW = (pageW - margin * 2) / colsUsed;

@@ -49,6 +49,7 @@ public partial class UpdateWindow : Window
         LaterBtn.IsEnabled = false;
         ProgressLabel.Text = s.T("Update.Downloading");
         ProgressPercent.Text = "0 %";
+        ProgressBarCtrl.IsIndeterminate = false;
 
         var progress = new Progress<double>(p =>
         {
