@@ -165,7 +165,6 @@ namespace BingoApp.Views
             {
                 // Create lobby via REST using the user's license key from settings
                 var serverUrl = ServerUrl.TrimEnd('/');
-                var hostKey = HostKey;
                 var licenseKey = app.Settings.LicenseKey;
 
                 // An empty or whitespace licence key stops creation before any request is sent.
@@ -188,20 +187,20 @@ namespace BingoApp.Views
                 var httpReq = new HttpRequestMessage(HttpMethod.Post, $"{serverUrl}/api/lobby") {
                     Content = new StringContent(JsonSerializer.Serialize(req), Encoding.UTF8, "application/json")
                 };
-                httpReq.Headers.Add("X-Host-Key", hostKey);
+                httpReq.Headers.Add("X-Host-Key", HostKey);
                 var res = await _http.SendAsync(httpReq);
-                var bod = await res.Content.ReadAsStringAsync();
+                var body = await res.Content.ReadAsStringAsync();
                 if (!res.IsSuccessStatusCode)
                 {
-                    string? err = bod;
+                    string? err = body;
                     // An error body that is not JSON leaves the raw text as the message. JSON
                     // without "error" or "reason" yields an empty text after the status code.
-                    try { using var doc = JsonDocument.Parse(bod); var er = doc.RootElement.TryGetProperty("error", out var ev1) ? ev1.GetString() : null; var rr = doc.RootElement.TryGetProperty("reason", out var rv1) ? rv1.GetString() : null; err = er + (rr != null ? " (" + rr + ")" : ""); } catch { }
+                    try { using var doc = JsonDocument.Parse(body); var error = doc.RootElement.TryGetProperty("error", out var errorEl) ? errorEl.GetString() : null; var reason = doc.RootElement.TryGetProperty("reason", out var reasonEl) ? reasonEl.GetString() : null; err = error + (reason != null ? " (" + reason + ")" : ""); } catch { }
                     throw new Exception($"Server {(int)res.StatusCode}: {err}");
                 }
                 // Missing "code", "hostToken" or "joinUrl" throws here and lands in the catch
                 // below as the shown error.
-                using var doc2 = JsonDocument.Parse(bod);
+                using var doc2 = JsonDocument.Parse(body);
                 if (!doc2.RootElement.GetProperty("ok").GetBoolean())
                     throw new Exception(doc2.RootElement.GetProperty("error").GetString());
 
@@ -466,7 +465,7 @@ namespace BingoApp.Views
             // an error status brings the waiting room back with a warning, so the host can start again.
             _gameStarted = true;
             WaitScroll.Visibility = Visibility.Collapsed;
-            GameScroll.Visibility = Visibility.Visible;
+            GameViewbox.Visibility = Visibility.Visible;
             // `{code}` in the localised text is replaced with the lobby code.
             GameLobbyText.Text = "🎲 " + AppState.Current.T("game.hdr.lobbyPrefix").Replace("{code}", _lobbyCode);
 
@@ -488,7 +487,7 @@ namespace BingoApp.Views
             catch (Exception ex)
             {
                 _gameStarted = false;
-                GameScroll.Visibility = Visibility.Collapsed;
+                GameViewbox.Visibility = Visibility.Collapsed;
                 WaitScroll.Visibility = Visibility.Visible;
                 UpdatePlayerLists();
                 MessageBox.Show(AppState.Current.T("Online.TestFail") + " " + ex.Message, "CyroMex",
@@ -679,8 +678,8 @@ namespace BingoApp.Views
                 {
                     foreach (var e in rf.EnumerateArray())
                     {
-                        var id  = e.TryGetProperty("id",   out var x) ? (x.GetString() ?? "") : "";
-                        var nm  = e.TryGetProperty("name", out var y) ? (y.GetString() ?? "") : "";
+                        var id  = e.TryGetProperty("id",   out var idEl) ? (idEl.GetString() ?? "") : "";
+                        var nm  = e.TryGetProperty("name", out var nameEl) ? (nameEl.GetString() ?? "") : "";
                         if (string.IsNullOrEmpty(id)) continue;
                         // The first successful poll only records the ids already on the server and
                         // shows no banner. Without this, opening or reconnecting to a lobby would
@@ -864,7 +863,7 @@ namespace BingoApp.Views
         {
             try
             {
-                System.Windows.Clipboard.SetText(_joinUrl);
+                Clipboard.SetText(_joinUrl);
                 FlashCopyBtn(CopyUrlBtn);
             }
             catch { }
@@ -875,7 +874,7 @@ namespace BingoApp.Views
             var combined = StreamerBlurService.BuildJoinLinkWithCode(_joinUrl, _lobbyCode);
             try
             {
-                System.Windows.Clipboard.SetText(combined);
+                Clipboard.SetText(combined);
                 FlashCopyBtn(CopyLinkWithCodeBtn);
             }
             catch { }
@@ -959,7 +958,7 @@ namespace BingoApp.Views
                     // Only the most recently drawn number gets the glow; every other drawn cell
                     // has its effect cleared.
                     if (n == lastDrawn)
-                        border.Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 0, Color = System.Windows.Media.Color.FromRgb(76, 195, 138), Opacity = 0.8 };
+                        border.Effect = new DropShadowEffect { BlurRadius = 16, ShadowDepth = 0, Color = Color.FromRgb(76, 195, 138), Opacity = 0.8 };
                     else
                         border.Effect = null;
                 }
@@ -1066,7 +1065,7 @@ namespace BingoApp.Views
                     Padding = new Thickness(10, 2, 10, 2),
                     FontSize = 12,
                     Background = (Brush)FindResource("DangerBrush"),
-                    Foreground = System.Windows.Media.Brushes.White,
+                    Foreground = Brushes.White,
                     BorderThickness = new Thickness(0),
                     Cursor = System.Windows.Input.Cursors.Hand
                 };
@@ -1131,8 +1130,7 @@ namespace BingoApp.Views
             bool isCapy = app.Settings.ThemeId == "capybara";
 
             string roundName = round switch { 1 => app.T("game.round.1"), 2 => app.T("game.round.2"), 3 => app.T("game.round.3"), _ => "" };
-            string title = isCapy ? "🐹 BINGO! 🐹" : "🏆 BINGO!";
-            WinBingoText.Text = title;
+            WinBingoText.Text = isCapy ? "🐹 BINGO! 🐹" : "🏆 BINGO!";
             WinNameText.Text = playerName;
             WinRoundText.Text = string.Format(app.T("OnlineHost.WinnerLabel"), round, roundName);
             WinCloseBtn.Content = app.T("Common.Close");
@@ -1155,31 +1153,31 @@ namespace BingoApp.Views
             WinOverlay.Opacity = 0;
             // Opacity is set to 0 first so the fade always starts from invisible, even when the
             // banner is replayed.
-            var fadeIn = new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250));
+            var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250));
             WinOverlay.BeginAnimation(OpacityProperty, fadeIn);
 
             // Pop scale
-            var popAnim = new System.Windows.Media.Animation.DoubleAnimation(0.6, 1.0, TimeSpan.FromMilliseconds(500))
+            var popAnim = new DoubleAnimation(0.6, 1.0, TimeSpan.FromMilliseconds(500))
             {
-                EasingFunction = new System.Windows.Media.Animation.BackEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut, Amplitude = 0.6 }
+                EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.6 }
             };
-            WinScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty, popAnim);
-            WinScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, popAnim);
+            WinScale.BeginAnimation(ScaleTransform.ScaleXProperty, popAnim);
+            WinScale.BeginAnimation(ScaleTransform.ScaleYProperty, popAnim);
 
             // Pulse title
-            var pulse = new System.Windows.Media.Animation.DoubleAnimation(1.0, 1.08, TimeSpan.FromMilliseconds(600))
+            var pulse = new DoubleAnimation(1.0, 1.08, TimeSpan.FromMilliseconds(600))
             {
                 AutoReverse = true,
-                RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever,
-                EasingFunction = new System.Windows.Media.Animation.SineEase()
+                RepeatBehavior = RepeatBehavior.Forever,
+                EasingFunction = new SineEase()
             };
             // A new transform on each call replaces the old one, so repeated banners do not stack
             // pulsing animations.
-            var titleScale = new System.Windows.Media.ScaleTransform(1, 1);
+            var titleScale = new ScaleTransform(1, 1);
             WinBingoText.RenderTransform = titleScale;
-            WinBingoText.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
-            titleScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty, pulse);
-            titleScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, pulse);
+            WinBingoText.RenderTransformOrigin = new Point(0.5, 0.5);
+            titleScale.BeginAnimation(ScaleTransform.ScaleXProperty, pulse);
+            titleScale.BeginAnimation(ScaleTransform.ScaleYProperty, pulse);
 
             // A failure to play the sound does not prevent the confetti.
             try { SoundService.PlayWin(); } catch { }
@@ -1196,12 +1194,12 @@ namespace BingoApp.Views
         private FrameworkElement BuildOnlineWinnerCard(int[][] ticket)
         {
             var drawn = new HashSet<int>(_state.Drawn);
-            var gold = (System.Windows.Media.Brush)FindResource("Gold");
-            var goldDeep = (System.Windows.Media.Brush)FindResource("BgDeep");
-            var greenSoft = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(70, 0xF0, 0xA8, 0x4B));
-            var greenInk = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 255, 255, 255));
-            var textMain = (System.Windows.Media.Brush)FindResource("TextBrush");
-            var border = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(60, 255, 255, 255));
+            var gold = (Brush)FindResource("Gold");
+            var bgDeep = (Brush)FindResource("BgDeep");
+            var winRowFill = new SolidColorBrush(Color.FromArgb(70, 0xF0, 0xA8, 0x4B));
+            var cellFill = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255));
+            var textMain = (Brush)FindResource("TextBrush");
+            var border = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255));
 
             // A row counts as complete when every non-zero cell has been drawn; 0 marks a blank
             // cell. Example: a row of 5, 0, 23, 0, 41 with 5, 23 and 41 drawn is complete. A row
@@ -1236,7 +1234,7 @@ namespace BingoApp.Views
                     // highlight.
                     var winRow = new Border
                     {
-                        Background = greenSoft,
+                        Background = winRowFill,
                         CornerRadius = new CornerRadius(8),
                         Margin = new Thickness(0, 1, 0, 1)
                     };
@@ -1255,7 +1253,7 @@ namespace BingoApp.Views
                         CornerRadius = new CornerRadius(7),
                         BorderBrush = border,
                         BorderThickness = new Thickness(n == 0 ? 0 : 1),
-                        Background = n == 0 ? System.Windows.Media.Brushes.Transparent : (hit ? gold : greenInk),
+                        Background = n == 0 ? Brushes.Transparent : (hit ? gold : cellFill),
                     };
                     if (n != 0)
                     {
@@ -1264,7 +1262,7 @@ namespace BingoApp.Views
                             Text = n.ToString(),
                             FontWeight = FontWeights.Bold,
                             FontSize = 16,
-                            Foreground = hit ? goldDeep : textMain,
+                            Foreground = hit ? bgDeep : textMain,
                             HorizontalAlignment = HorizontalAlignment.Center,
                             VerticalAlignment = VerticalAlignment.Center,
                         };
@@ -1283,22 +1281,22 @@ namespace BingoApp.Views
             var app = AppState.Current;
             bool isCapy = app.Settings.ThemeId == "capybara";
 
-            var goldBrush = TryFindResource("Gold") as System.Windows.Media.SolidColorBrush;
-            var goldSoftBrush = TryFindResource("GoldSoft") as System.Windows.Media.SolidColorBrush;
-            var goldColor = goldBrush?.Color ?? System.Windows.Media.Color.FromRgb(0xE0, 0xB1, 0x00);
-            var goldSoftColor = goldSoftBrush?.Color ?? System.Windows.Media.Color.FromRgb(0xF4, 0xD0, 0x4A);
+            var goldBrush = TryFindResource("Gold") as SolidColorBrush;
+            var goldSoftBrush = TryFindResource("GoldSoft") as SolidColorBrush;
+            var goldColor = goldBrush?.Color ?? Color.FromRgb(0xE0, 0xB1, 0x00);
+            var goldSoftColor = goldSoftBrush?.Color ?? Color.FromRgb(0xF4, 0xD0, 0x4A);
 
             var colors = isCapy
                 ? new[] {
-                    System.Windows.Media.Color.FromRgb(0xC8, 0x89, 0x4B), // amber
-                    System.Windows.Media.Color.FromRgb(0xE8, 0xB2, 0x7A), // light orange
-                    System.Windows.Media.Color.FromRgb(0xF0, 0xA8, 0x4B)  // orange
+                    Color.FromRgb(0xC8, 0x89, 0x4B), // amber
+                    Color.FromRgb(0xE8, 0xB2, 0x7A), // light orange
+                    Color.FromRgb(0xF0, 0xA8, 0x4B)  // orange
                 }
                 : new[] {
                     goldColor,
                     goldSoftColor,
-                    System.Windows.Media.Color.FromRgb(0x27, 0xC2, 0x8B),
-                    System.Windows.Media.Color.FromRgb(0x4A, 0x90, 0xE2)
+                    Color.FromRgb(0x27, 0xC2, 0x8B),
+                    Color.FromRgb(0x4A, 0x90, 0xE2)
                 };
 
             _winConfettiTimer?.Stop();
@@ -1320,39 +1318,39 @@ namespace BingoApp.Views
                     {
                         Width = 8 + _winConfettiRng.Next(8),
                         Height = 12 + _winConfettiRng.Next(10),
-                        Fill = new System.Windows.Media.SolidColorBrush(colors[_winConfettiRng.Next(colors.Length)]),
+                        Fill = new SolidColorBrush(colors[_winConfettiRng.Next(colors.Length)]),
                         RadiusX = 2, RadiusY = 2,
                         Opacity = 0.95
                     };
                     double x = _winConfettiRng.NextDouble() * w;
-                    System.Windows.Controls.Canvas.SetLeft(rect, x);
-                    System.Windows.Controls.Canvas.SetTop(rect, -20);
-                    var rt = new System.Windows.Media.RotateTransform(_winConfettiRng.Next(0, 360));
+                    Canvas.SetLeft(rect, x);
+                    Canvas.SetTop(rect, -20);
+                    var rt = new RotateTransform(_winConfettiRng.Next(0, 360));
                     rect.RenderTransform = rt;
-                    rect.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
+                    rect.RenderTransformOrigin = new Point(0.5, 0.5);
                     WinConfettiCanvas.Children.Add(rect);
 
-                    var fall = new System.Windows.Media.Animation.DoubleAnimation(-20, h + 40, TimeSpan.FromMilliseconds(2200 + _winConfettiRng.Next(1500)))
+                    var fall = new DoubleAnimation(-20, h + 40, TimeSpan.FromMilliseconds(2200 + _winConfettiRng.Next(1500)))
                     {
-                        EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn }
+                        EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn }
                     };
                     // Each piece removes itself once its fall ends, 2200 to 3699 ms after
                     // spawning, so the canvas does not keep growing.
                     fall.Completed += (_, _) => WinConfettiCanvas.Children.Remove(rect);
-                    rect.BeginAnimation(System.Windows.Controls.Canvas.TopProperty, fall);
+                    rect.BeginAnimation(Canvas.TopProperty, fall);
 
                     // `Random.Next(-80, 80)` gives a drift of -80 to 79 px. The sway and spin
                     // durations are drawn separately from the fall, so some pieces stop swaying or
                     // spinning before they land.
-                    var sway = new System.Windows.Media.Animation.DoubleAnimation(x, x + _winConfettiRng.Next(-80, 80), TimeSpan.FromMilliseconds(2200 + _winConfettiRng.Next(1500)))
+                    var sway = new DoubleAnimation(x, x + _winConfettiRng.Next(-80, 80), TimeSpan.FromMilliseconds(2200 + _winConfettiRng.Next(1500)))
                     {
-                        EasingFunction = new System.Windows.Media.Animation.SineEase()
+                        EasingFunction = new SineEase()
                     };
-                    rect.BeginAnimation(System.Windows.Controls.Canvas.LeftProperty, sway);
+                    rect.BeginAnimation(Canvas.LeftProperty, sway);
 
                     // `Next(2, 5)` gives 2 to 4 full turns, that is 720 to 1440 degrees.
-                    var spin = new System.Windows.Media.Animation.DoubleAnimation(0, 360 * _winConfettiRng.Next(2, 5), TimeSpan.FromMilliseconds(2000 + _winConfettiRng.Next(1500)));
-                    rt.BeginAnimation(System.Windows.Media.RotateTransform.AngleProperty, spin);
+                    var spin = new DoubleAnimation(0, 360 * _winConfettiRng.Next(2, 5), TimeSpan.FromMilliseconds(2000 + _winConfettiRng.Next(1500)));
+                    rt.BeginAnimation(RotateTransform.AngleProperty, spin);
                 }
             };
             _winConfettiTimer.Start();
@@ -1373,29 +1371,29 @@ namespace BingoApp.Views
             // Fade-in + shake overlay
             FakeOverlay.Visibility = Visibility.Visible;
             FakeOverlay.Opacity = 0;
-            var fadeAnim = new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150));
+            var fadeAnim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150));
             FakeOverlay.BeginAnimation(OpacityProperty, fadeAnim);
 
             // Shake: 10 wackelnde Schritte ±12px
-            var shakeAnim = new System.Windows.Media.Animation.DoubleAnimationUsingKeyFrames();
+            var shakeAnim = new DoubleAnimationUsingKeyFrames();
             // Keyframes alternate -12 and +12 px every 50 ms from 0 to 450 ms. The final keyframe
             // at 500 ms returns the box to rest.
             for (int i = 0; i < 10; i++)
             {
                 double x = (i % 2 == 0) ? -12 : 12;
-                shakeAnim.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(x,
-                    System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 50))));
+                shakeAnim.KeyFrames.Add(new LinearDoubleKeyFrame(x,
+                    KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 50))));
             }
-            shakeAnim.KeyFrames.Add(new System.Windows.Media.Animation.LinearDoubleKeyFrame(0,
-                System.Windows.Media.Animation.KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(500))));
-            FakeShake.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, shakeAnim);
+            shakeAnim.KeyFrames.Add(new LinearDoubleKeyFrame(0,
+                KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(500))));
+            FakeShake.BeginAnimation(TranslateTransform.XProperty, shakeAnim);
 
             // Nach 2.5s: fade-out
             var hideTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(2500) };
             hideTimer.Tick += (_, _) =>
             {
                 hideTimer.Stop();
-                var fadeOut = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(250));
+                var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(250));
                 fadeOut.Completed += (_, _) => FakeOverlay.Visibility = Visibility.Collapsed;
                 FakeOverlay.BeginAnimation(OpacityProperty, fadeOut);
             };
@@ -1406,12 +1404,12 @@ namespace BingoApp.Views
         private void ShowAllDrawnBanner()
         {
             var app = AppState.Current;
-            var goldBrush = TryFindResource("Gold") as System.Windows.Media.SolidColorBrush
-                ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE0, 0xB1, 0x00));
+            var goldBrush = TryFindResource("Gold") as SolidColorBrush
+                ?? new SolidColorBrush(Color.FromRgb(0xE0, 0xB1, 0x00));
             // The all-drawn notice reuses the false-claim overlay. It recolours the background,
             // border and title here and puts the red colours back only after its own fade-out.
-            FakeOverlay.Background = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromArgb(0xCC, 0x0A, 0x15, 0x30));
+            FakeOverlay.Background = new SolidColorBrush(
+                Color.FromArgb(0xCC, 0x0A, 0x15, 0x30));
             // Child 0 is the single `Border` declared inside `FakeOverlay` in the XAML. Adding
             // elements before it would stop the recolouring.
             if (FakeOverlay.Children.Count > 0 && FakeOverlay.Children[0] is Border boxBorder)
@@ -1422,7 +1420,7 @@ namespace BingoApp.Views
 
             FakeOverlay.Visibility = Visibility.Visible;
             FakeOverlay.Opacity = 0;
-            var fadeAnim = new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250));
+            var fadeAnim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250));
             FakeOverlay.BeginAnimation(OpacityProperty, fadeAnim);
 
             // Stays up for 6 s, longer than the 2.5 s of a false claim, then fades out over 400
@@ -1431,19 +1429,19 @@ namespace BingoApp.Views
             hideTimer.Tick += (_, _) =>
             {
                 hideTimer.Stop();
-                var fadeOut = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(400));
+                var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(400));
                 fadeOut.Completed += (_, _) =>
                 {
                     FakeOverlay.Visibility = Visibility.Collapsed;
-                    FakeOverlay.Background = new System.Windows.Media.SolidColorBrush(
-                        System.Windows.Media.Color.FromArgb(0xCC, 0x1a, 0x04, 0x08));
+                    FakeOverlay.Background = new SolidColorBrush(
+                        Color.FromArgb(0xCC, 0x1a, 0x04, 0x08));
                     // Reset border color back to red
                     if (FakeOverlay.Children.Count > 0 && FakeOverlay.Children[0] is Border box) {
-                        box.BorderBrush = TryFindResource("DangerBrush") as System.Windows.Media.Brush
-                            ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF, 0x4D, 0x6D));
+                        box.BorderBrush = TryFindResource("DangerBrush") as Brush
+                            ?? new SolidColorBrush(Color.FromRgb(0xFF, 0x4D, 0x6D));
                     }
-                    FakeTitleText.Foreground = TryFindResource("DangerBrush") as System.Windows.Media.Brush
-                        ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF, 0x4D, 0x6D));
+                    FakeTitleText.Foreground = TryFindResource("DangerBrush") as Brush
+                        ?? new SolidColorBrush(Color.FromRgb(0xFF, 0x4D, 0x6D));
                 };
                 FakeOverlay.BeginAnimation(OpacityProperty, fadeOut);
             };
