@@ -1,9 +1,16 @@
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Markup;
+using System.Windows.Media;
+using BingoApp.Models;
+using BingoApp.Services;
 
 namespace BingoApp.Views
 {
     /// <summary>Druckansicht mit Live-Vorschau, Druck, Testdruck und PDF-Export.</summary>
-    public partial class PrintView : System.Windows.Controls.UserControl
+    public partial class PrintView : UserControl
     {
         public bool EmbeddedInHub
         {
@@ -12,8 +19,8 @@ namespace BingoApp.Views
                 // Only true has an effect, and false does not bring the header back.
                 if (value)
                 {
-                    HeaderBar.Visibility = System.Windows.Visibility.Collapsed;
-                    RootGrid.Margin = new System.Windows.Thickness(0);
+                    HeaderBar.Visibility = Visibility.Collapsed;
+                    RootGrid.Margin = new Thickness(0);
                 }
             }
         }
@@ -32,7 +39,7 @@ namespace BingoApp.Views
         public PrintView()
         {
             InitializeComponent();
-            var s = global::BingoApp.AppState.Current;
+            var s = AppState.Current;
             BackBtn.Content = "← " + s.T("Common.Back");
             TitleText.Text = s.T("Print.Title");
             L_SelectSet.Text = s.T("Print.SelectSet");
@@ -51,7 +58,7 @@ namespace BingoApp.Views
             LoadData();
         }
 
-        private void Range_Changed(object sender, System.Windows.RoutedEventArgs e)
+        private void Range_Changed(object sender, RoutedEventArgs e)
         {
             RefreshPreview();
             UpdateRangeInfo();
@@ -65,12 +72,12 @@ namespace BingoApp.Views
             var set = CurrentSet;
             if (set == null) { RangeInfo.Text = ""; return; }
             var tickets = GetSelectedTickets(set);
-            RangeInfo.Text = global::BingoApp.AppState.Current.T("Print.RangeInfo", tickets.Count);
+            RangeInfo.Text = AppState.Current.T("Print.RangeInfo", tickets.Count);
         }
 
         /// <summary>Tickets nach der eingegebenen Von/Bis-Zahl (1-basiert, inklusive).</summary>
-        private System.Collections.Generic.List<global::BingoApp.Models.BingoTicket> GetSelectedTickets(
-            global::BingoApp.Models.LotSet set)
+        private List<BingoTicket> GetSelectedTickets(
+            LotSet set)
         {
             // Missing, unparsable or below-1 entries fall back to the full range. To is capped at
             // the ticket count and From at To. Example: with 10 tickets, "8" to "20" gives tickets
@@ -88,15 +95,15 @@ namespace BingoApp.Views
 
         private void LoadData()
         {
-            var s = global::BingoApp.AppState.Current;
+            var s = AppState.Current;
             var sets = s.Storage.LoadAllLotSets();
             SetCombo.ItemsSource = sets.Select(x => new SetItem { Set = x }).ToList();
             var presets = s.Storage.LoadAllPresets();
             DesignCombo.ItemsSource = presets;
             // With no sets, only the print button is disabled. The test print and PDF paths return
             // on a null CurrentSet. A later reload with sets undoes both.
-            if (sets.Count == 0) { NoSetText.Visibility = System.Windows.Visibility.Visible; PrintBtn.IsEnabled = false; }
-            else { SetCombo.SelectedIndex = 0; NoSetText.Visibility = System.Windows.Visibility.Collapsed; PrintBtn.IsEnabled = true; }
+            if (sets.Count == 0) { NoSetText.Visibility = Visibility.Visible; PrintBtn.IsEnabled = false; }
+            else { SetCombo.SelectedIndex = 0; NoSetText.Visibility = Visibility.Collapsed; PrintBtn.IsEnabled = true; }
             // The last used design is found by name. If it is no longer there, the first preset is
             // used.
             int presetIdx = 0;
@@ -110,15 +117,15 @@ namespace BingoApp.Views
             RefreshPreview();
         }
 
-        private global::BingoApp.Models.LotSet? CurrentSet => (SetCombo.SelectedItem as SetItem)?.Set;
+        private LotSet? CurrentSet => (SetCombo.SelectedItem as SetItem)?.Set;
 
         /// <summary>
         /// When no design is selected, a fresh DesignPreset is used, so callers never get null.
         /// </summary>
-        private global::BingoApp.Models.DesignPreset CurrentPreset =>
-            DesignCombo.SelectedItem as global::BingoApp.Models.DesignPreset ?? new global::BingoApp.Models.DesignPreset();
+        private DesignPreset CurrentPreset =>
+            DesignCombo.SelectedItem as DesignPreset ?? new DesignPreset();
 
-        private void Selection_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void Selection_Changed(object sender, SelectionChangedEventArgs e)
         {
             RefreshPreview();
             UpdateRangeInfo();
@@ -134,18 +141,18 @@ namespace BingoApp.Views
             // The column and row counts go on the clone, not on the preset held by DesignCombo.
             var preset = CurrentPreset.Clone();
             int perPage = (PerPageCombo.SelectedItem is int i) ? i : 4;
-            (int cols, int rows) = perPage switch { 1 => (1, 1), 2 => (1, 2), 4 => (2, 2), 6 => (2, 3), 8 => (2, 4), 9 => (3, 3), _ => (2, (int)System.Math.Ceiling(perPage / 2.0)) };
+            (int cols, int rows) = perPage switch { 1 => (1, 1), 2 => (1, 2), 4 => (2, 2), 6 => (2, 3), 8 => (2, 4), 9 => (3, 3), _ => (2, (int)Math.Ceiling(perPage / 2.0)) };
             preset.ColumnsPerPage = cols; preset.RowsPerPage = rows;
             // The preview shows only the first page of the selected range, at a width of 460.
             var tickets = GetSelectedTickets(set).Take(perPage).ToList();
             if (tickets.Count == 0)
                 tickets = set.Tickets.Take(perPage).ToList();
-            var page = global::BingoApp.Services.TicketVisualBuilder.BuildPagePreview(tickets, preset, 460);
+            var page = TicketVisualBuilder.BuildPagePreview(tickets, preset, 460);
             PreviewPanel.Children.Add(page);
         }
 
         /// <summary>Druckt eine Testseite mit den ersten Tickets des gewählten Bereichs.</summary>
-        private void TestPrint_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void TestPrint_Click(object sender, RoutedEventArgs e)
         {
             // Only one page with the first perPage tickets of the range is printed. The chosen
             // design is not remembered here.
@@ -153,13 +160,13 @@ namespace BingoApp.Views
             if (set == null) return;
             var preset = CurrentPreset;
             int perPage = (PerPageCombo.SelectedItem is int i) ? i : 4;
-            var dlg = new System.Windows.Controls.PrintDialog();
+            var dlg = new PrintDialog();
             // The dialog comes before the ticket check, so an empty range returns silently after
             // the user confirms.
             if (dlg.ShowDialog() != true) return;
             var tickets = GetSelectedTickets(set).Take(perPage).ToList();
             if (tickets.Count == 0) return;
-            var testSet = new global::BingoApp.Models.LotSet
+            var testSet = new LotSet
             {
                 Name = set.Name + " (Test)",
                 CodeMode = set.CodeMode,
@@ -172,18 +179,18 @@ namespace BingoApp.Views
             dlg.PrintDocument(document.DocumentPaginator, "CyroMex – Testseite");
         }
 
-        private void Print_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void Print_Click(object sender, RoutedEventArgs e)
         {
             var set = CurrentSet;
             if (set == null) return;
             var preset = CurrentPreset;
             int perPage = (PerPageCombo.SelectedItem is int i) ? i : 4;
-            var dlg = new System.Windows.Controls.PrintDialog();
+            var dlg = new PrintDialog();
             if (dlg.ShowDialog() != true) return;
             // zuletzt gewähltes Design für künftige Sessions merken
-            global::BingoApp.AppState.Current.Settings.LastDesignPresetName = preset.Name;
-            global::BingoApp.AppState.Current.SaveSettings();
-            var selectedSet = new global::BingoApp.Models.LotSet
+            AppState.Current.Settings.LastDesignPresetName = preset.Name;
+            AppState.Current.SaveSettings();
+            var selectedSet = new LotSet
             {
                 Name = set.Name,
                 CodeMode = set.CodeMode,
@@ -196,15 +203,15 @@ namespace BingoApp.Views
         }
 
         /// <summary>PDF-Export: ausgewählte Tickets als PDF-Datei speichern und öffnen.</summary>
-        private void Pdf_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void Pdf_Click(object sender, RoutedEventArgs e)
         {
             var set = CurrentSet;
             if (set == null) return;
             var preset = CurrentPreset;
             int perPage = (PerPageCombo.SelectedItem is int i) ? i : 4;
-            var s = global::BingoApp.AppState.Current;
+            var s = AppState.Current;
             // The status is reset before the dialog, so a cancelled save leaves it blank.
-            PdfStatusText.Foreground = (System.Windows.Media.Brush)FindResource("TextMuted");
+            PdfStatusText.Foreground = (Brush)FindResource("TextMuted");
             PdfStatusText.Text = "";
             var dlg = new Microsoft.Win32.SaveFileDialog
             {
@@ -220,16 +227,16 @@ namespace BingoApp.Views
             {
                 // Saving the settings sits inside try, so a failure here also shows the failed
                 // status.
-                global::BingoApp.AppState.Current.Settings.LastDesignPresetName = preset.Name;
-                global::BingoApp.AppState.Current.SaveSettings();
-                var selectedSet = new global::BingoApp.Models.LotSet
+                AppState.Current.Settings.LastDesignPresetName = preset.Name;
+                AppState.Current.SaveSettings();
+                var selectedSet = new LotSet
                 {
                     Name = set.Name,
                     CodeMode = set.CodeMode,
                     Tickets = GetSelectedTickets(set)
                 };
-                global::BingoApp.Services.PdfExportService.Export(selectedSet, preset, perPage, dlg.FileName);
-                PdfStatusText.Foreground = (System.Windows.Media.Brush)FindResource("SuccessBrush");
+                PdfExportService.Export(selectedSet, preset, perPage, dlg.FileName);
+                PdfStatusText.Foreground = (Brush)FindResource("SuccessBrush");
                 PdfStatusText.Text = s.T("Pdf.Saved");
                 // If the saved file cannot be opened, the error is swallowed so that the saved
                 // status stays.
@@ -245,7 +252,7 @@ namespace BingoApp.Views
             }
             catch
             {
-                PdfStatusText.Foreground = (System.Windows.Media.Brush)FindResource("DangerBrush");
+                PdfStatusText.Foreground = (Brush)FindResource("DangerBrush");
                 PdfStatusText.Text = s.T("Pdf.Failed");
             }
             finally
@@ -263,13 +270,13 @@ namespace BingoApp.Views
             return string.IsNullOrWhiteSpace(name) ? "CyroMex" : name;
         }
 
-        private System.Windows.Documents.FixedDocument BuildDocument(
-            global::BingoApp.Models.LotSet set,
-            global::BingoApp.Models.DesignPreset preset,
+        private FixedDocument BuildDocument(
+            LotSet set,
+            DesignPreset preset,
             int perPage,
             double pageW, double pageH)
         {
-            var doc = new System.Windows.Documents.FixedDocument();
+            var doc = new FixedDocument();
             double margin = 28;
             int colsUsed = perPage == 9 ? 3 : 2;
             // Two tickets side by side, or three at 9 per page (3 × 3, as in the preview). Example:
@@ -282,28 +289,28 @@ namespace BingoApp.Views
             // with 2. An empty set gives a document with no pages.
             for (int start = 0; start < tickets.Count; start += perPage)
             {
-                var page = new System.Windows.Documents.FixedPage { Width = pageW, Height = pageH };
-                var wrap = new System.Windows.Controls.WrapPanel { Width = pageW - margin * 2, Margin = new System.Windows.Thickness(margin) };
+                var page = new FixedPage { Width = pageW, Height = pageH };
+                var wrap = new WrapPanel { Width = pageW - margin * 2, Margin = new Thickness(margin) };
                 foreach (var t in tickets.Skip(start).Take(perPage))
                 {
-                    var tv = global::BingoApp.Services.TicketVisualBuilder.Build(t, preset, ticketW - 16);
+                    var tv = TicketVisualBuilder.Build(t, preset, ticketW - 16);
                     wrap.Children.Add(tv);
                 }
-                System.Windows.Documents.FixedPage.SetLeft(wrap, 0);
-                System.Windows.Documents.FixedPage.SetTop(wrap, 0);
+                FixedPage.SetLeft(wrap, 0);
+                FixedPage.SetTop(wrap, 0);
                 page.Children.Add(wrap);
-                var pc = new System.Windows.Documents.PageContent();
-                ((System.Windows.Markup.IAddChild)pc).AddChild(page);
+                var pc = new PageContent();
+                ((IAddChild)pc).AddChild(page);
                 doc.Pages.Add(pc);
             }
             return doc;
         }
 
-        private void Back_Click(object sender, System.Windows.RoutedEventArgs e) => MainWindow.Go(new MainMenuView());
+        private void Back_Click(object sender, RoutedEventArgs e) => MainWindow.Go(new MainMenuView());
 
         private class SetItem
         {
-            public global::BingoApp.Models.LotSet Set { get; init; } = null!;
+            public LotSet Set { get; init; } = null!;
             public string Display => $"{Set.Name}  ({Set.Count})";
             public override string ToString() => Display;
         }
