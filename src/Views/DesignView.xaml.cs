@@ -315,13 +315,13 @@ public partial class DesignView : UserControl
             AccentColor = AccentBox.Text.Trim(),
             NumberFontSize = numSize,
             TitleFontSize = titleSize,
-            SubtitleColor = jw(SubtitleColorBox, "#FFFFFF"),
-            TicketNumberColor = jw(TicketNumColorBox, "#11203B"),
-            SeriesColor = jw(SeriesColorBox, "#777777"),
-            FooterColor = jw(FooterColorBox, "#777777"),
-            LotCodeColor = jw(LotCodeColorBox, "#E0B100"),
-            EmptyCellBackground = jw(EmptyCellColorBox, "#FFFFFF"),
-            CutLineColor = jw(CutLineColorBox, "#B0B0B0"),
+            SubtitleColor = TextOrFallback(SubtitleColorBox, "#FFFFFF"),
+            TicketNumberColor = TextOrFallback(TicketNumColorBox, "#11203B"),
+            SeriesColor = TextOrFallback(SeriesColorBox, "#777777"),
+            FooterColor = TextOrFallback(FooterColorBox, "#777777"),
+            LotCodeColor = TextOrFallback(LotCodeColorBox, "#E0B100"),
+            EmptyCellBackground = TextOrFallback(EmptyCellColorBox, "#FFFFFF"),
+            CutLineColor = TextOrFallback(CutLineColorBox, "#B0B0B0"),
         };
         p.ShowTicketNumber = ShowTicketNumberChk.IsChecked == true;
         p.ShowLotCode = ShowLotCodeChk.IsChecked == true;
@@ -593,8 +593,8 @@ public partial class DesignView : UserControl
         var dlg = new SaveFileDialog
         {
             Filter = "CyroMex Design (*.vbdesign)|*.vbdesign",
-            FileName = safe.TrimStart('★', ' ') + ".vbdesign",
-            DefaultExt = ".vbdesign",
+            FileName = safe.TrimStart('★', ' ') + DesignTransfer.Extension,
+            DefaultExt = DesignTransfer.Extension,
             AddExtension = true
         };
         if (dlg.ShowDialog() != true) return;
@@ -694,7 +694,7 @@ public partial class DesignView : UserControl
         => MainWindow.Go(new MainMenuView());
 
     /// <summary>Farbfeld → Text, leer → Fallback (jede Farbe frei belegbar).</summary>
-    internal static string jw(TextBox b, string fallback)
+    internal static string TextOrFallback(TextBox b, string fallback)
         => string.IsNullOrWhiteSpace(b.Text) ? fallback : b.Text.Trim();
 
     private class ImgPos

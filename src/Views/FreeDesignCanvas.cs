@@ -203,7 +203,7 @@ public class FreeDesignCanvas : Border
                 return new Border { Height = el.FontSize * 2, Background = brush, CornerRadius = new CornerRadius(3), Width = el.W * _cardW };
 
             default:
-                var tb = new TextBlock
+                return new TextBlock
                 {
                     Text = ResolveText(el),
                     Foreground = brush,
@@ -212,7 +212,6 @@ public class FreeDesignCanvas : Border
                     TextAlignment = align,
                     TextWrapping = TextWrapping.Wrap,
                 };
-                return tb;
         }
     }
 

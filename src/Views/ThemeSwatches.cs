@@ -14,7 +14,7 @@ public static class ThemeSwatches
     /// Any unparsable colour string yields magenta instead of throwing, so one bad theme value
     /// shows as a glaring dot rather than breaking the card.
     /// </summary>
-    private static Brush B(string hex)
+    private static Brush BrushFromHex(string hex)
     {
         try { return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); }
         catch { return Brushes.Magenta; }
@@ -29,20 +29,20 @@ public static class ThemeSwatches
         var preview = new Border
         {
             Width = 150, Height = 86, CornerRadius = new CornerRadius(10),
-            Background = B(theme.BgDeep), ClipToBounds = true,
+            Background = BrushFromHex(theme.BgDeep), ClipToBounds = true,
         };
         var grid = new Grid { Margin = new Thickness(10) };
-        grid.Children.Add(new Border { Background = B(theme.BgPanel), CornerRadius = new CornerRadius(6) });
+        grid.Children.Add(new Border { Background = BrushFromHex(theme.BgPanel), CornerRadius = new CornerRadius(6) });
         var dots = new StackPanel
         {
             Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         // The accent dot is 26 against 16 for the others, so it stands out.
-        dots.Children.Add(Dot(B(theme.Accent), 26));
-        dots.Children.Add(Dot(B(theme.Current), 16));
-        dots.Children.Add(Dot(B(theme.Drawn), 16));
-        dots.Children.Add(Dot(B(theme.Success), 16));
+        dots.Children.Add(Dot(BrushFromHex(theme.Accent), 26));
+        dots.Children.Add(Dot(BrushFromHex(theme.Current), 16));
+        dots.Children.Add(Dot(BrushFromHex(theme.Drawn), 16));
+        dots.Children.Add(Dot(BrushFromHex(theme.Success), 16));
         grid.Children.Add(dots);
         preview.Child = grid;
 
