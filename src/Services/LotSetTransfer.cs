@@ -71,7 +71,7 @@ public static class LotSetTransfer
         };
         // Use UTF8Encoding (no BOM) to avoid the 3-byte prefix that confuses JSON parsing
         var json = JsonSerializer.Serialize(envelope, JsonOpts);
-        File.WriteAllText(path, json, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+        File.WriteAllText(path, json, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public static class LotSetTransfer
 
     private class Envelope
     {
-        public string Magic { get; set; } = "VBINGO1";
+        public string Magic { get; set; } = LotSetTransfer.Magic;
         public string SetId { get; set; } = "";
         public string Checksum { get; set; } = "";
         public LotSet? Set { get; set; }

@@ -30,8 +30,8 @@ public class OnlineHostClient : IDisposable
 
     public OnlineHostClient(string baseUrl, string lobbyCode, string hostToken)
     {
-        var wsScheme = baseUrl.Replace("https://", "wss://").Replace("http://", "ws://");
-        _wsUrl = wsScheme.TrimEnd('/') + "/ws";
+        var wsBaseUrl = baseUrl.Replace("https://", "wss://").Replace("http://", "ws://");
+        _wsUrl = wsBaseUrl.TrimEnd('/') + "/ws";
         _httpBase = baseUrl.TrimEnd('/');
         _lobbyCode = lobbyCode;
         _hostToken = hostToken;

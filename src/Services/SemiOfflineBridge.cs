@@ -64,12 +64,12 @@ public sealed class SemiOfflineBridge : IDisposable
         req.Content = new StringContent(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
         req.Headers.Add("X-Host-Key", "YOUR_HOST_KEY");
         var res = await _http.SendAsync(req);
-        var brj = await res.Content.ReadAsStringAsync();
+        var responseJson = await res.Content.ReadAsStringAsync();
         // A non-success status throws with the status code and raw body; a 2xx reply with "ok":
         // false throws the server's "error" text.
         if (!res.IsSuccessStatusCode)
-            throw new Exception($"Server {(int)res.StatusCode}: {brj}");
-        using var doc = JsonDocument.Parse(brj);
+            throw new Exception($"Server {(int)res.StatusCode}: {responseJson}");
+        using var doc = JsonDocument.Parse(responseJson);
         if (!doc.RootElement.GetProperty("ok").GetBoolean())
             throw new Exception(doc.RootElement.GetProperty("error").GetString());
         // GetProperty throws when a key is missing, so the lobby state is only assigned after a

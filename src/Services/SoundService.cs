@@ -151,20 +151,19 @@ public static class SoundService
         var s = new float[n];
         double[] freqs = { 523.25, 659.25, 783.99, 1046.50 }; // C5, E5, G5, C6
         double[] delays = { 0.0, 0.1, 0.2, 0.3 };
-        double interval = arpNoteDur;
         for (int i = 0; i < freqs.Length; i++)
         {
             int delayStart = (int)(delays[i] * SampleRate);
             // Each note lasts 0.5 s and starts 0.1 s after the previous one, so notes overlap; the
             // last one is cut off at n = 61740.
-            int delayEnd = (int)(Math.Min(n, (delays[i] + interval) * SampleRate));
+            int delayEnd = (int)(Math.Min(n, (delays[i] + arpNoteDur) * SampleRate));
             for (int j = delayStart; j < delayEnd; j++)
             {
                 double t = (j - delayStart) / (double)SampleRate;
                 double env = Math.Min(1.0, t * 30.0) * Math.Exp(-t * 3.0); // schneller Attack, milder Decay
-                double trem = Sine(t + delays[i], freqs[i]) * 0.5 + Sine(t + delays[i], freqs[i] * 2) * 0.15; // Oberton
+                double tone = Sine(t + delays[i], freqs[i]) * 0.5 + Sine(t + delays[i], freqs[i] * 2) * 0.15; // Oberton
 
-                s[j] += (float)(trem * env * 0.35);
+                s[j] += (float)(tone * env * 0.35);
             }
         }
         // Akkord bis zum Ende halten

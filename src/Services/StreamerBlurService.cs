@@ -7,7 +7,7 @@ using System.Windows.Threading;
 namespace BingoApp.Services;
 
 /// <summary>
-/// D14 - Auto-blur du QR / lien quand streamer mode actif.
+/// Auto-blur du QR / lien quand streamer mode actif.
 /// Applique un BlurEffect(20) sur un panel donne + un overlay
 /// "Cliquez pour reveler" qui retire le blur 8 s sur demande.
 /// </summary>
@@ -26,8 +26,7 @@ public static class StreamerBlurService
         // leaves panels already built unblurred. Each call adds one more overlay.
         if (!AppState.Current.Settings.StreamerMode) return;
 
-        var blur = new BlurEffect { Radius = BlurRadius };
-        contentToBlur.Effect = blur;
+        contentToBlur.Effect = new BlurEffect { Radius = BlurRadius };
 
         // Alpha 0xBB is about 73% opacity.
         var overlay = new Border
