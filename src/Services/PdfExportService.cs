@@ -48,7 +48,7 @@ public static class PdfExportService
         return bytes;
     }
 
-    private static Color Col(string? hex, string fallback)
+    private static Color ParseColor(string? hex, string fallback)
     {
         try
         {
@@ -74,13 +74,13 @@ public static class PdfExportService
         EnsureLicense();
 
         // Resolve colours up-front.
-        var headerBg   = Col(preset.HeaderBackground, "#1B2A4A");
-        var headerText = Col(preset.HeaderText,       "#FFFFFF");
-        var cardBg     = Col(preset.CardBackground,   "#FFFFFF");
-        var cellBg     = Col(preset.CellBackground,   "#F4F6FB");
-        var cellBorder = Col(preset.CellBorder,       "#1B2A4A");
-        var numberText = Col(preset.NumberText,       "#11203B");
-        var accent     = Col(preset.AccentColor,      "#E0B100");
+        var headerBg   = ParseColor(preset.HeaderBackground, "#1B2A4A");
+        var headerText = ParseColor(preset.HeaderText,       "#FFFFFF");
+        var cardBg     = ParseColor(preset.CardBackground,   "#FFFFFF");
+        var cellBg     = ParseColor(preset.CellBackground,   "#F4F6FB");
+        var cellBorder = ParseColor(preset.CellBorder,       "#1B2A4A");
+        var numberText = ParseColor(preset.NumberText,       "#11203B");
+        var accent     = ParseColor(preset.AccentColor,      "#E0B100");
         string font    = string.IsNullOrWhiteSpace(preset.FontFamily) ? "Segoe UI" : preset.FontFamily;
 
         // Limits the grid to 1–3 columns and 1–5 rows per page, so perPage is at least 1 and the
@@ -188,7 +188,7 @@ public static class PdfExportService
             return;
         }
 
-        var cutColor = Col(preset.CutLineColor, "#777777");
+        var cutColor = ParseColor(preset.CutLineColor, "#777777");
 
         // Cut frame: 4pt outside, a 1pt line, then 2pt before the card border.
         if (preset.ShowCutLines)
@@ -212,7 +212,7 @@ public static class PdfExportService
                         if (!string.IsNullOrWhiteSpace(preset.Subtitle))
                             h.Item().AlignCenter()
                                 .Text(preset.Subtitle)
-                                .FontColor(Col(preset.SubtitleColor, "#FFFFFF"))
+                                .FontColor(ParseColor(preset.SubtitleColor, "#FFFFFF"))
                                 .FontSize((float)preset.SubtitleFontSize);
                     });
 
@@ -233,13 +233,13 @@ public static class PdfExportService
                 {
                     if (preset.ShowTicketNumber)
                         info.RelativeItem().Text("Nr. " + ticket.TicketNumber)
-                            .FontColor(Col(preset.TicketNumberColor, "#11203B"))
+                            .FontColor(ParseColor(preset.TicketNumberColor, "#11203B"))
                             .FontSize((float)preset.InfoFontSize)
                             .SemiBold();
                     if (preset.ShowSeriesName && !string.IsNullOrWhiteSpace(ticket.SeriesName))
                         info.RelativeItem().AlignRight()
                             .Text(ticket.SeriesName)
-                            .FontColor(Col(preset.SeriesColor, "#777777"))
+                            .FontColor(ParseColor(preset.SeriesColor, "#777777"))
                             .FontSize((float)preset.InfoFontSize);
                 });
             }
@@ -266,7 +266,7 @@ public static class PdfExportService
                         {
                             table.Cell()
                                 .Border(0.8f).BorderColor(cellBorder)
-                                .Background(Col(preset.EmptyCellBackground, "#FFFFFF"))
+                                .Background(ParseColor(preset.EmptyCellBackground, "#FFFFFF"))
                                 .MinHeight(cellHeight);
                         }
                         else
@@ -294,14 +294,14 @@ public static class PdfExportService
                     if (preset.ShowLotCode && ticket.HasLotCode)
                     {
                         f.RelativeItem().Text(ticket.LotCode)
-                            .FontColor(Col(preset.LotCodeColor, "#E0B100"))
+                            .FontColor(ParseColor(preset.LotCodeColor, "#E0B100"))
                             .FontSize((float)preset.FooterFontSize)
                             .SemiBold();
                     }
                     if (!string.IsNullOrWhiteSpace(preset.FooterText))
                         f.RelativeItem().AlignRight()
                             .Text(preset.FooterText)
-                            .FontColor(Col(preset.FooterColor, "#777777"))
+                            .FontColor(ParseColor(preset.FooterColor, "#777777"))
                             .FontSize((float)preset.FooterFontSize);
                 });
             }
@@ -337,7 +337,7 @@ public static class PdfExportService
         // Apply CardHeightScale on top of aspect rather than replacing it.
         float cardHptFinal = cardHpt * (float)Math.Clamp(preset.CardHeightScale, 0.5, 1.5);
 
-        var cutColor = Col(preset.CutLineColor, "#777777");
+        var cutColor = ParseColor(preset.CutLineColor, "#777777");
         if (preset.ShowCutLines)
         {
             // Unlike the fixed card, this frame has no outer padding: 1pt line, then 6pt gap.
@@ -384,52 +384,51 @@ public static class PdfExportService
                     // Remaining height below the element; only images use it.
                     float maxH = cardHpt - y - 1f;
 
-                    var elem = el;
                     layers.Layer().PaddingLeft(x).PaddingTop(y).Element(e =>
                     {
                         // Layout box of fixed width; its top-left corner is
                         // set by the padding above.
                         var box = e.Width(w);
 
-                        if (elem.Type == DesignElementType.Grid)
+                        if (el.Type == DesignElementType.Grid)
                         {
                             // Numbers shrink with a card narrower than 250pt, so they still fit their cells.
                             RenderFreeGrid(box, ticket, preset, cellBg, cellBorder, numberText, cardWpt / 250f);
                         }
-                        else if (elem.Type == DesignElementType.Image)
+                        else if (el.Type == DesignElementType.Image)
                         {
                             // The element's own image wins; otherwise the preset image is used.
-                            byte[]? elImg = LoadImageBytes(elem.ImagePath) ?? imageBytes;
+                            byte[]? elImg = LoadImageBytes(el.ImagePath) ?? imageBytes;
                             if (elImg != null)
                             {
                                 // Images are 3× the font size tall but no taller than the space
                                 // below, with an 8pt floor. For example, efs 10 gives 30, or 20 if
                                 // only 20pt remain.
                                 float ih = Math.Min(efs * 3, Math.Max(8, maxH));
-                                if (elem.Mirror)
+                                if (el.Mirror)
                                     box.FlipHorizontal().Height(ih).Image(elImg).FitArea();
                                 else
                                     box.Height(ih).Image(elImg).FitArea();
                             }
                         }
-                        else if (elem.Type == DesignElementType.Line)
+                        else if (el.Type == DesignElementType.Line)
                         {
                             // Line thickness is a sixth of the font size, at least 1pt.
                             box.Height(Math.Max(1, efs / 6f))
-                               .Background(Col(elem.Color, "#11203B"));
+                               .Background(ParseColor(el.Color, "#11203B"));
                         }
-                        else if (elem.Type == DesignElementType.Rectangle)
+                        else if (el.Type == DesignElementType.Rectangle)
                         {
                             // Rectangle height is twice the scaled font size.
                             box.Height(efs * 2)
-                               .Background(Col(elem.Color, "#11203B"));
+                               .Background(ParseColor(el.Color, "#11203B"));
                         }
                         else
                         {
-                            string text = ResolveElementText(elem, ticket, preset);
-                            var col = Col(elem.Color, "#11203B");
+                            string text = ResolveElementText(el, ticket, preset);
+                            var textColor = ParseColor(el.Color, "#11203B");
                             // Any other Align value, including null, left-aligns.
-                            var aligned = elem.Align switch
+                            var aligned = el.Align switch
                             {
                                 "center" => box.AlignCenter(),
                                 "right"  => box.AlignRight(),
@@ -439,8 +438,8 @@ public static class PdfExportService
                             aligned.Text(t =>
                             {
                                 var sp = t.Span(text).FontSize(efs)
-                                          .FontColor(col).FontFamily(font);
-                                if (elem.Bold) sp.Bold();
+                                          .FontColor(textColor).FontFamily(font);
+                                if (el.Bold) sp.Bold();
                             });
                         }
                     });

@@ -5,7 +5,7 @@ using BingoApp.Models;
 namespace BingoApp.Services;
 
 /// <summary>
-/// Probleme P3 - Applique un theme UI en injectant les couleurs dans les
+/// Applique un theme UI en injectant les couleurs dans les
 /// SolidColorBrush de App.xaml (Resources referencees par binding DynamicResource).
 ///
 /// Les brushes statiques dans Resources sont partages mais nous les mutons a
@@ -48,15 +48,15 @@ public static class ThemeService
 
         // ===================== RADIAL GLOW + DRAW SWIRL =====================
         // Couleurs pures pour generer les gradients a la volee dans les VMs.
-        res["AccentGlowColor"] = C(t.Accent);
+        res["AccentGlowColor"] = ParseColor(t.Accent);
         res["AccentInkColor"] = AccentInkColor();
 
         // Fond de fenetre dynamique : 3 stops + diagonale 0,0 -> 1,1
         SetGradient(res, "WindowBg",
             new[] {
-                (C(t.WindowGrad1), 0.0),
-                (C(t.WindowGrad2), 0.5),
-                (C(t.WindowGrad3), 1.0),
+                (ParseColor(t.WindowGrad1), 0.0),
+                (ParseColor(t.WindowGrad2), 0.5),
+                (ParseColor(t.WindowGrad3), 1.0),
             },
             new Point(0, 0), new Point(1, 1));
 
@@ -64,7 +64,7 @@ public static class ThemeService
         if (t.AccentIsGradient)
         {
             SetGradient(res, "GoldGradient",
-                new[] { (C(t.AccentSoft), 0.0), (C(t.Accent), 1.0) },
+                new[] { (ParseColor(t.AccentSoft), 0.0), (ParseColor(t.Accent), 1.0) },
                 new Point(0, 0), new Point(0, 1));
         }
         else
@@ -72,14 +72,14 @@ public static class ThemeService
             // Two equal stops look solid but keep the brush as a two-stop gradient, so switching
             // modes still recolours the same brush in place.
             SetGradient(res, "GoldGradient",
-                new[] { (C(t.Accent), 0.0), (C(t.Accent), 1.0) },
+                new[] { (ParseColor(t.Accent), 0.0), (ParseColor(t.Accent), 1.0) },
                 new Point(0, 0), new Point(0, 1));
         }
     }
 
     // ===================== HELPERS =====================
 
-    private static Color C(string hex)
+    private static Color ParseColor(string hex)
     {
         // ColorConverter.ConvertFromString returns 'object' : il faut caster.
         try { return (Color)ColorConverter.ConvertFromString(hex); }
@@ -88,10 +88,10 @@ public static class ThemeService
 
     /// <summary>Couleur d'accent elle-meme, sous forme de couleur (utile
     /// pour des effets de glow qui doivent prendre la couleur du theme).</summary>
-    public static Color AccentColor() => C(Active.Accent);
+    public static Color AccentColor() => ParseColor(Active.Accent);
 
     /// <summary>Brush d'accent solide (pour TextBlock "colored accent").</summary>
-    public static Brush AccentBrush() => new SolidColorBrush(C(Active.Accent));
+    public static Brush AccentBrush() => new SolidColorBrush(ParseColor(Active.Accent));
 
     // ===================== HELPER : contraste accent -> encre =====================
     // Couleur de texte posee SUR un fond accent. On calcule la luminance
@@ -100,7 +100,7 @@ public static class ThemeService
     // Tirage reste lisible quel que soit le theme actif.
     public static Color AccentInkColor()
     {
-        var c = C(Active.Accent);
+        var c = ParseColor(Active.Accent);
         // Weights follow BT.601. Pure red gives 0.299, so the ink is white; yellow FFFF00 gives
         // (76.2+149.7)/255 ≈ 0.886, so the ink is navy. The Magenta fallback gives about 0.41, so
         // the ink is white.
@@ -153,13 +153,13 @@ public static class ThemeService
         if (res[key] is SolidColorBrush existing)
         {
             if (existing.IsFrozen)
-                res[key] = new SolidColorBrush(C(hex));
+                res[key] = new SolidColorBrush(ParseColor(hex));
             else
-                existing.Color = C(hex);
+                existing.Color = ParseColor(hex);
         }
         else
         {
-            res[key] = new SolidColorBrush(C(hex));
+            res[key] = new SolidColorBrush(ParseColor(hex));
         }
     }
 }

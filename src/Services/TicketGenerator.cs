@@ -25,7 +25,7 @@ public class TicketGenerator
     /// caractères alphanumériques servent de PRÉFIXE des codes cartes en mode
     /// SerialCodesOnTicket.
     /// <para>
-    /// Problème M-5 : pour garantir l'unicité globale entre tirages même si
+    /// Pour garantir l'unicité globale entre tirages même si
     /// l'admin a réinitialisé les compteurs TicketNumber, le code généré
     /// inclut un code aléatoire lié au lot. Format :
     /// <c>{prefixe}-{lotAleatoire}-{suffixe4}{NumeroCarte}</c>. Le code de lot
@@ -88,7 +88,7 @@ public class TicketGenerator
 
     private string GenerateSuffix(int len)
     {
-        // Probleme P7 - RNG crypto (interdit utiliser Random pour des codes).
+        // RNG crypto (interdit utiliser Random pour des codes).
         return string.Create(len, this, static (span, self) =>
         {
             const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
@@ -152,15 +152,15 @@ public class TicketGenerator
     {
         // Each column starts at 1 (9 numbers) and 6 more are added for 15. The cap of 3 leaves
         // room for 18 extras, so the loop always ends.
-        var r = new int[9];
-        for (int i = 0; i < 9; i++) r[i] = 1;
+        var counts = new int[9];
+        for (int i = 0; i < 9; i++) counts[i] = 1;
         int remaining = 6;
         while (remaining > 0)
         {
             int c = _rng.Next(9);
-            if (r[c] < 3) { r[c]++; remaining--; }
+            if (counts[c] < 3) { counts[c]++; remaining--; }
         }
-        return r;
+        return counts;
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ namespace BingoApp.Services
             // Subtitle, ticket number and lot code fall back to other preset brushes, not fixed
             // colours. Leaving them unset makes them follow the header text, number text and
             // accent colours.
-            var subtle = BrushFrom(preset.SubtitleColor, headerText);
+            var subtitleBrush = BrushFrom(preset.SubtitleColor, headerText);
             var ticketNrBrush = BrushFrom(preset.TicketNumberColor, numText);
             var seriesBrush = BrushFrom(preset.SeriesColor, Brushes.Gray);
             var footerBrush = BrushFrom(preset.FooterColor, Brushes.Gray);
@@ -90,7 +90,7 @@ namespace BingoApp.Services
                 headerStack.Children.Add(new TextBlock
                 {
                     Text = preset.Subtitle,
-                    Foreground = subtle,
+                    Foreground = subtitleBrush,
                     FontFamily = font,
                     FontSize = preset.SubtitleFontSize,
                     Opacity = 0.85,
@@ -483,7 +483,7 @@ namespace BingoApp.Services
         private static FrameworkElement? BuildFreeElement(DesignElement el, BingoTicket ticket,
             DesignPreset preset, double cardW, double cardH, double fontScale)
         {
-            var brushAccent = BrushFrom(el.Color, Brushes.Black);
+            var elementBrush = BrushFrom(el.Color, Brushes.Black);
             // Element font sizes scale with card width and never drop below 5. Line, rectangle and
             // image heights are all derived from this value as well.
             double fontSize = Math.Max(5, el.FontSize * fontScale);
@@ -494,7 +494,7 @@ namespace BingoApp.Services
                     return new TextBlock
                     {
                         Text = string.IsNullOrEmpty(el.Text) ? preset.Title : el.Text,
-                        Foreground = brushAccent,
+                        Foreground = elementBrush,
                         FontSize = fontSize,
                         FontWeight = el.Bold ? FontWeights.Bold : FontWeights.Normal,
                         TextWrapping = TextWrapping.Wrap,
@@ -504,7 +504,7 @@ namespace BingoApp.Services
                     return new TextBlock
                     {
                         Text = string.IsNullOrEmpty(el.Text) ? preset.Subtitle : el.Text,
-                        Foreground = brushAccent,
+                        Foreground = elementBrush,
                         FontSize = fontSize,
                         FontWeight = el.Bold ? FontWeights.Bold : FontWeights.Normal,
                         TextWrapping = TextWrapping.Wrap,
@@ -514,7 +514,7 @@ namespace BingoApp.Services
                     return new TextBlock
                     {
                         Text = "Nr. " + ticket.TicketNumber,
-                        Foreground = brushAccent,
+                        Foreground = elementBrush,
                         FontSize = fontSize,
                         FontWeight = el.Bold ? FontWeights.Bold : FontWeights.Normal,
                         TextWrapping = TextWrapping.Wrap,
@@ -524,7 +524,7 @@ namespace BingoApp.Services
                     return new TextBlock
                     {
                         Text = ticket.LotCode ?? "",
-                        Foreground = brushAccent,
+                        Foreground = elementBrush,
                         FontSize = fontSize,
                         FontWeight = el.Bold ? FontWeights.Bold : FontWeights.Normal,
                         TextWrapping = TextWrapping.Wrap,
@@ -534,7 +534,7 @@ namespace BingoApp.Services
                     return new TextBlock
                     {
                         Text = ticket.SeriesName ?? "",
-                        Foreground = brushAccent,
+                        Foreground = elementBrush,
                         FontSize = fontSize,
                         FontWeight = el.Bold ? FontWeights.Bold : FontWeights.Normal,
                         TextWrapping = TextWrapping.Wrap,
@@ -544,7 +544,7 @@ namespace BingoApp.Services
                     return new TextBlock
                     {
                         Text = string.IsNullOrEmpty(el.Text) ? preset.FooterText : el.Text,
-                        Foreground = brushAccent,
+                        Foreground = elementBrush,
                         FontSize = fontSize,
                         FontWeight = el.Bold ? FontWeights.Bold : FontWeights.Normal,
                         TextWrapping = TextWrapping.Wrap,
@@ -554,8 +554,8 @@ namespace BingoApp.Services
                 {
                     // The element width, as a fraction of the card, is passed to BuildMiniGrid as
                     // the total width of the grid.
-                    double gridCell = el.W * cardW;
-                    return BuildMiniGrid(ticket, preset, gridCell, fontScale);
+                    double gridWidth = el.W * cardW;
+                    return BuildMiniGrid(ticket, preset, gridWidth, fontScale);
                 }
                 case DesignElementType.Line:
                 {
@@ -565,14 +565,14 @@ namespace BingoApp.Services
                     return new Border
                     {
                         Height = h,
-                        Background = brushAccent
+                        Background = elementBrush
                     };
                 }
                 case DesignElementType.Rectangle:
                     return new Border
                     {
                         Height = fontSize * 2,
-                        Background = brushAccent,
+                        Background = elementBrush,
                         CornerRadius = new CornerRadius(3)
                     };
                 case DesignElementType.Image:
@@ -586,7 +586,7 @@ namespace BingoApp.Services
                     return new TextBlock
                     {
                         Text = el.Text,
-                        Foreground = brushAccent,
+                        Foreground = elementBrush,
                         FontSize = fontSize,
                         FontWeight = el.Bold ? FontWeights.Bold : FontWeights.Normal,
                         TextWrapping = TextWrapping.Wrap,
