@@ -24,12 +24,12 @@ internal sealed class Canvas(PdfDocumentBuilder doc)
     private readonly Dictionary<Standard14Font, PdfDocumentBuilder.AddedFont> _fonts = new();
     private readonly Dictionary<(Standard14Font, char), float?> _widths = new();
     private PdfPageBuilder _page = null!;
-    private float _ph;
+    private float _pageHeight;
 
     /// <summary>The current page's default text style.</summary>
     public TextStyle Default { get; set; } = new();
 
-    public void NewPage(float w, float h) { _page = doc.AddPage(w, h); _ph = h; }
+    public void NewPage(float w, float h) { _page = doc.AddPage(w, h); _pageHeight = h; }
 
     private List<IGraphicsStateOperation> Ops => _page.CurrentStream.Operations;
 
@@ -40,7 +40,7 @@ internal sealed class Canvas(PdfDocumentBuilder doc)
         return (Mix(c.R), Mix(c.G), Mix(c.B));
     }
 
-    private void Rect(float x, float y, float w, float h) => Ops.Add(new AppendRectangle(x, _ph - y - h, w, h));
+    private void Rect(float x, float y, float w, float h) => Ops.Add(new AppendRectangle(x, _pageHeight - y - h, w, h));
 
     public void Fill(float x, float y, float w, float h, Color c)
     {
@@ -80,7 +80,7 @@ internal sealed class Canvas(PdfDocumentBuilder doc)
     public void Image(byte[] bytes, bool png, float x, float y, float w, float h)
     {
         if (w <= 0 || h <= 0) return;
-        var box = new PdfRectangle(x, _ph - y - h, x + w, _ph - y);
+        var box = new PdfRectangle(x, _pageHeight - y - h, x + w, _pageHeight - y);
         try { if (png) _page.AddPng(bytes, box); else _page.AddJpeg(bytes, box); }
         catch (Exception) { /* not a readable image: leave the box empty */ }
     }
@@ -143,6 +143,6 @@ internal sealed class Canvas(PdfDocumentBuilder doc)
         if (string.IsNullOrWhiteSpace(s) || c.A == 0) return;
         var (r, g, b) = Rgb(c);
         _page.SetTextAndFillColor(r, g, b);
-        _page.AddText(s, size, new PdfPoint(x, _ph - baseline), Font(f));
+        _page.AddText(s, size, new PdfPoint(x, _pageHeight - baseline), Font(f));
     }
 }

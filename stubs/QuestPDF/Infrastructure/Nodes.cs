@@ -1,6 +1,7 @@
 // Stand-in for QuestPDF (which no registry here serves), written from PdfExportService's calls.
 using System.Buffers.Binary;
 using System.Text.RegularExpressions;
+using QuestPDF.Helpers;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 
 namespace QuestPDF.Infrastructure;
@@ -39,7 +40,7 @@ internal sealed class PaddingNode(float l, float t, float r, float b) : Slot
 /// <summary>A frame drawn over the child, inside the box; takes no space.</summary>
 internal sealed class BorderNode(float width) : Slot
 {
-    public Color Colour = new(255, 0, 0, 0);
+    public Color Colour = Colors.Black;
     public override void Draw(Canvas c, float x, float y, float w, float h)
     {
         base.Draw(c, x, y, w, h);
