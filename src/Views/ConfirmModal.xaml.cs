@@ -7,7 +7,7 @@ namespace BingoApp.Views;
 /// <summary>
 /// Modal for a yes/no question (close lobby, next round).
 /// </summary>
-public partial class ConfirmModal : System.Windows.Window
+public partial class ConfirmModal : Window
 {
     /// <summary>Danger colours the icon red, Info in the accent colour.</summary>
     public enum Kind { Danger, Info }

@@ -116,7 +116,7 @@ public class FreeDesignCanvas : Border
             Width = w + 8, Height = h + 8,
             Stroke = new SolidColorBrush(Color.FromRgb(0x3A, 0x86, 0xFF)),
             StrokeThickness = 1.5,
-            StrokeDashArray = new System.Windows.Media.DoubleCollection { 3, 2 },
+            StrokeDashArray = new DoubleCollection { 3, 2 },
             Fill = Brushes.Transparent,
             IsHitTestVisible = false
         };
@@ -391,7 +391,7 @@ public class FreeDesignCanvas : Border
         {
             ReleaseMouseCapture();
             // The resize capture is held by this border; the global capture is cleared as well.
-            System.Windows.Input.Mouse.Capture(null);
+            Mouse.Capture(null);
             _resizeEl = null;
             Render(_preset, _ticket, _cardW);
             // Numeric fields are notified only once, on release, not on every move.

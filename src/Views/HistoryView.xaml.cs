@@ -4,12 +4,15 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using Microsoft.Win32;
 using BingoApp.Models;
 
 namespace BingoApp.Views;
 
-public partial class HistoryView : System.Windows.Controls.UserControl
+public partial class HistoryView : UserControl
 {
     /// <summary>
     /// Replaced on every Load. Export writes all of these records, while the recent list shows only
@@ -44,8 +47,8 @@ public partial class HistoryView : System.Windows.Controls.UserControl
         var app = AppState.Current;
         _records = app.Storage.LoadHistory();
         bool hasData = _records.Count > 0;
-        EmptyText.Visibility = hasData ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        ContentScroll.Visibility = hasData ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        EmptyText.Visibility = hasData ? Visibility.Collapsed : Visibility.Visible;
+        ContentScroll.Visibility = hasData ? Visibility.Visible : Visibility.Collapsed;
         ExportBtn.IsEnabled = hasData;
         ClearBtn.IsEnabled = hasData;
         // Must stay before the Build calls because Average and Min throw InvalidOperationException
@@ -74,33 +77,32 @@ public partial class HistoryView : System.Windows.Controls.UserControl
         StatsGrid.Children.Add(StatCard(app.T("History.FastestWin"), min.ToString()));
     }
 
-    private System.Windows.Controls.Border StatCard(string label, string value)
+    private Border StatCard(string label, string value)
     {
-        var stack = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(0) };
-        stack.Children.Add(new System.Windows.Controls.TextBlock
+        var stack = new StackPanel { Margin = new Thickness(0) };
+        stack.Children.Add(new TextBlock
         {
             Text = value,
-            Foreground = (System.Windows.Media.Brush)FindResource("Gold"),
+            Foreground = (Brush)FindResource("Gold"),
             FontSize = 34,
-            FontWeight = System.Windows.FontWeights.Bold
+            FontWeight = FontWeights.Bold
         });
-        stack.Children.Add(new System.Windows.Controls.TextBlock
+        stack.Children.Add(new TextBlock
         {
             Text = label,
-            Foreground = (System.Windows.Media.Brush)FindResource("TextMuted"),
+            Foreground = (Brush)FindResource("TextMuted"),
             FontSize = 13,
-            TextWrapping = System.Windows.TextWrapping.Wrap,
-            Margin = new System.Windows.Thickness(0, 4, 0, 0)
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 4, 0, 0)
         });
-        var card = new System.Windows.Controls.Border
+        return new Border
         {
-            Background = (System.Windows.Media.Brush)FindResource("BgPanel"),
-            CornerRadius = new System.Windows.CornerRadius(16),
-            Padding = new System.Windows.Thickness(22),
-            Margin = new System.Windows.Thickness(6),
+            Background = (Brush)FindResource("BgPanel"),
+            CornerRadius = new CornerRadius(16),
+            Padding = new Thickness(22),
+            Margin = new Thickness(6),
             Child = stack
         };
-        return card;
     }
 
     private void BuildByRound()
@@ -115,34 +117,34 @@ public partial class HistoryView : System.Windows.Controls.UserControl
             int count = _records.Count(r => r.Round == round);
             double frac = (double)count / total;
 
-            var row = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 5, 0, 5) };
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(160) });
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(50) });
+            var row = new Grid { Margin = new Thickness(0, 5, 0, 5) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(160) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(50) });
 
-            var label = new System.Windows.Controls.TextBlock
+            var label = new TextBlock
             {
                 Text = app.T("History.Round", round),
-                Foreground = (System.Windows.Media.Brush)FindResource("TextBrush"),
+                Foreground = (Brush)FindResource("TextBrush"),
                 FontSize = 14,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                VerticalAlignment = VerticalAlignment.Center
             };
-            System.Windows.Controls.Grid.SetColumn(label, 0);
+            Grid.SetColumn(label, 0);
             row.Children.Add(label);
 
-            var track = new System.Windows.Controls.Border
+            var track = new Border
             {
-                Background = (System.Windows.Media.Brush)FindResource("BgPanel2"),
-                CornerRadius = new System.Windows.CornerRadius(7),
+                Background = (Brush)FindResource("BgPanel2"),
+                CornerRadius = new CornerRadius(7),
                 Height = 14,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch
+                HorizontalAlignment = HorizontalAlignment.Stretch
             };
-            var fill = new System.Windows.Controls.Border
+            var fill = new Border
             {
-                Background = (System.Windows.Media.Brush)FindResource("GoldGradient"),
-                CornerRadius = new System.Windows.CornerRadius(7),
+                Background = (Brush)FindResource("GoldGradient"),
+                CornerRadius = new CornerRadius(7),
                 Height = 14,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+                HorizontalAlignment = HorizontalAlignment.Left,
                 Width = 0,
                 Tag = frac
             };
@@ -151,19 +153,19 @@ public partial class HistoryView : System.Windows.Controls.UserControl
             // on every resize.
             track.Loaded += (_, _) => fill.Width = Math.Max(0, track.ActualWidth * frac);
             track.SizeChanged += (_, _) => fill.Width = Math.Max(0, track.ActualWidth * frac);
-            System.Windows.Controls.Grid.SetColumn(track, 1);
+            Grid.SetColumn(track, 1);
             row.Children.Add(track);
 
-            var countLbl = new System.Windows.Controls.TextBlock
+            var countLbl = new TextBlock
             {
                 Text = count.ToString(),
-                Foreground = (System.Windows.Media.Brush)FindResource("TextBrush"),
+                Foreground = (Brush)FindResource("TextBrush"),
                 FontSize = 14,
-                FontWeight = System.Windows.FontWeights.SemiBold,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center
+                FontWeight = FontWeights.SemiBold,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Center
             };
-            System.Windows.Controls.Grid.SetColumn(countLbl, 2);
+            Grid.SetColumn(countLbl, 2);
             row.Children.Add(countLbl);
 
             ByRoundPanel.Children.Add(row);
@@ -184,10 +186,10 @@ public partial class HistoryView : System.Windows.Controls.UserControl
         // shows.
         if (counts.Count == 0)
         {
-            HotNumbersEmpty.Visibility = System.Windows.Visibility.Visible;
+            HotNumbersEmpty.Visibility = Visibility.Visible;
             return;
         }
-        HotNumbersEmpty.Visibility = System.Windows.Visibility.Collapsed;
+        HotNumbersEmpty.Visibility = Visibility.Collapsed;
 
         // OrderByDescending is stable, so numbers with equal counts keep the dictionary's
         // enumeration order.
@@ -195,35 +197,35 @@ public partial class HistoryView : System.Windows.Controls.UserControl
         // The list is non-empty and sorted here, so this is the highest count and t lies in (0,
         // 1].
         int max = top[0].Value;
-        foreach (var (num, n) in top.Select(kv => (kv.Key, kv.Value)))
+        foreach (var (num, count) in top.Select(kv => (kv.Key, kv.Value)))
         {
-            double t = (double)n / max;
-            var bg = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromArgb((byte)(80 + (int)(t * 175)), 240, 168, 75));
-            var pill = new System.Windows.Controls.Border
+            double t = (double)count / max;
+            var bg = new SolidColorBrush(
+                Color.FromArgb((byte)(80 + (int)(t * 175)), 240, 168, 75));
+            var pill = new Border
             {
                 Background = bg,
-                CornerRadius = new System.Windows.CornerRadius(10),
-                Padding = new System.Windows.Thickness(12, 8, 12, 8),
-                Margin = new System.Windows.Thickness(0, 0, 8, 8),
+                CornerRadius = new CornerRadius(10),
+                Padding = new Thickness(12, 8, 12, 8),
+                Margin = new Thickness(0, 0, 8, 8),
                 MinWidth = 70
             };
-            var stack = new System.Windows.Controls.StackPanel();
-            stack.Children.Add(new System.Windows.Controls.TextBlock
+            var stack = new StackPanel();
+            stack.Children.Add(new TextBlock
             {
                 Text = num.ToString(),
                 FontSize = 20,
-                FontWeight = System.Windows.FontWeights.Bold,
-                Foreground = (System.Windows.Media.Brush)FindResource("BgDeep"),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+                FontWeight = FontWeights.Bold,
+                Foreground = (Brush)FindResource("BgDeep"),
+                HorizontalAlignment = HorizontalAlignment.Center
             });
-            stack.Children.Add(new System.Windows.Controls.TextBlock
+            stack.Children.Add(new TextBlock
             {
-                Text = "×" + n,
+                Text = "×" + count,
                 FontSize = 11,
-                Foreground = (System.Windows.Media.Brush)FindResource("BgDeep"),
+                Foreground = (Brush)FindResource("BgDeep"),
                 Opacity = 0.7,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+                HorizontalAlignment = HorizontalAlignment.Center
             });
             pill.Child = stack;
             HotNumbersPanel.Children.Add(pill);
@@ -243,29 +245,29 @@ public partial class HistoryView : System.Windows.Controls.UserControl
         }).ToList();
 
         RecentList.Items.Clear();
-        var muted = (System.Windows.Media.Brush)FindResource("TextBrush");
+        var textBrush = (Brush)FindResource("TextBrush");
         foreach (var r in rows)
         {
-            var g = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 4, 0, 4) };
-            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(2, System.Windows.GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1.5, System.Windows.GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(2, System.Windows.GridUnitType.Star) });
+            var g = new Grid { Margin = new Thickness(0, 4, 0, 4) };
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
 
             // Captures the current row's grid g. The five star widths match the header grid in the
             // XAML, so change both together or the columns misalign.
             void AddCell(int col, string text, bool bold = false)
             {
-                var tb = new System.Windows.Controls.TextBlock
+                var tb = new TextBlock
                 {
                     Text = text,
-                    Foreground = muted,
+                    Foreground = textBrush,
                     FontSize = 13,
-                    FontWeight = bold ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal,
-                    TextTrimming = System.Windows.TextTrimming.CharacterEllipsis
+                    FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+                    TextTrimming = TextTrimming.CharacterEllipsis
                 };
-                System.Windows.Controls.Grid.SetColumn(tb, col);
+                Grid.SetColumn(tb, col);
                 g.Children.Add(tb);
             }
             AddCell(0, r.Time);
@@ -277,7 +279,7 @@ public partial class HistoryView : System.Windows.Controls.UserControl
         }
     }
 
-    private void Export_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Export_Click(object sender, RoutedEventArgs e)
     {
         var app = AppState.Current;
         var save = new SaveFileDialog
@@ -309,12 +311,12 @@ public partial class HistoryView : System.Windows.Controls.UserControl
             // The UTF-8 byte order mark lets spreadsheet programs read non-ASCII names. Any write
             // failure shows the failure message instead of throwing.
             File.WriteAllText(save.FileName, sb.ToString(), new UTF8Encoding(true));
-            StatusText.Foreground = (System.Windows.Media.Brush)FindResource("SuccessBrush");
+            StatusText.Foreground = (Brush)FindResource("SuccessBrush");
             StatusText.Text = app.T("History.Exported");
         }
         catch
         {
-            StatusText.Foreground = (System.Windows.Media.Brush)FindResource("DangerBrush");
+            StatusText.Foreground = (Brush)FindResource("DangerBrush");
             StatusText.Text = app.T("Pdf.Failed");
         }
     }
@@ -325,18 +327,18 @@ public partial class HistoryView : System.Windows.Controls.UserControl
     /// </summary>
     internal static string Csv(string? v) => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"";
 
-    private void Clear_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Clear_Click(object sender, RoutedEventArgs e)
     {
         var app = AppState.Current;
-        var r = System.Windows.MessageBox.Show(app.T("History.ClearConfirm"), app.T("History.Clear"),
-            System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question);
+        var r = MessageBox.Show(app.T("History.ClearConfirm"), app.T("History.Clear"),
+            MessageBoxButton.YesNo, MessageBoxImage.Question);
         // Closing the box or answering No leaves history untouched.
-        if (r != System.Windows.MessageBoxResult.Yes) return;
+        if (r != MessageBoxResult.Yes) return;
         app.Storage.ClearHistory();
         // Reloading shows the empty state and disables Export and Clear. The status line is reset
         // so an earlier export message does not linger.
         Load(); StatusText.Text = "";
     }
 
-    private void Back_Click(object sender, System.Windows.RoutedEventArgs e) => MainWindow.Go(new MainMenuView());
+    private void Back_Click(object sender, RoutedEventArgs e) => MainWindow.Go(new MainMenuView());
 }

@@ -5,7 +5,7 @@ namespace BingoApp.Views;
 /// <summary>
 /// Modal for kick/ban decision.
 /// </summary>
-public partial class KickModal : System.Windows.Window
+public partial class KickModal : Window
 {
     /// <summary>
     /// True means ban, false means kick and null means cancel. It stays null if the window closes

@@ -49,7 +49,7 @@ public partial class LotsHubView : UserControl
 
     private static UIElement ErrorBox(Exception ex) => new TextBlock
     {
-        Text = "Fehler: " + ex.Message, Foreground = (Brush)Brushes.IndianRed,
+        Text = "Fehler: " + ex.Message, Foreground = Brushes.IndianRed,
         Margin = new Thickness(20), TextWrapping = TextWrapping.Wrap
     };
 

@@ -81,5 +81,5 @@ public partial class MainMenuView : UserControl
         MenuGrid.Children.Add(btn);
     }
 
-    private void Exit_Click(object sender, RoutedEventArgs e) => System.Windows.Application.Current.Shutdown();
+    private void Exit_Click(object sender, RoutedEventArgs e) => Application.Current.Shutdown();
 }

@@ -84,7 +84,7 @@ public partial class PlayModeView : UserControl
             {
                 Text       = text,
                 FontSize   = 13,
-                Foreground = (System.Windows.Media.Brush)FindResource("TextMuted"),
+                Foreground = (Brush)FindResource("TextMuted"),
                 VerticalAlignment = VerticalAlignment.Center
             });
             host.Items.Add(row);

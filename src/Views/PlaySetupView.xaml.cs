@@ -322,7 +322,7 @@ namespace BingoApp.Views
                 {
                     Text = "👤  " + t.T("Play.NoPlayersYet"),
                     Foreground = (Brush)FindResource("TextMuted"),
-                    FontStyle = System.Windows.FontStyles.Italic,
+                    FontStyle = FontStyles.Italic,
                     FontSize = 12,
                     Margin = new Thickness(2, 4, 2, 4),
                 });
@@ -330,7 +330,7 @@ namespace BingoApp.Views
             }
             foreach (var p in list)
             {
-                var sp = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
+                var sp = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
                 sp.Children.Add(new TextBlock
                 {
                     Text = p.IsSpectator ? "👁" : "🎮",
@@ -377,7 +377,7 @@ namespace BingoApp.Views
             // flash still restores the button text and not the "Copied" text.
             var originalContent = btn.Tag ??= btn.Content;
             btn.Content = "✓ " + AppState.Current.T("Common.Copied");
-            var timer = new System.Windows.Threading.DispatcherTimer
+            var timer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(1.5)
             };

@@ -24,7 +24,7 @@ public partial class SettingsView : UserControl
         L_Theme.Text = s.T("Settings.Theme");
         L_License.Text = s.T("Settings.License");
         L_About.Text = s.T("Settings.About");
-        VersionText.Text = "v1.0.40  ·  " + s.T("Settings.Version");
+        VersionText.Text = "v" + VersionInfo.Current + "  ·  " + s.T("Settings.Version");
         PublisherText.Text = s.T("Settings.Publisher");
         SupportText.Text = s.T("Settings.SupportInfo");
         SupportMailBtn.Content = "✉ " + s.T("Settings.SupportMail");

@@ -28,8 +28,8 @@ public partial class SplashView : UserControl
         LogoScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty, logoAnim);
         LogoScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, logoAnim);
 
-        var nameAnim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(500));
-        SplashContent.BeginAnimation(OpacityProperty, nameAnim);
+        var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(500));
+        SplashContent.BeginAnimation(OpacityProperty, fadeIn);
 
         // Ladebalken
         var bar = new DoubleAnimation(0, 180, TimeSpan.FromMilliseconds(2200))

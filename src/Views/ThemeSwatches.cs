@@ -66,7 +66,7 @@ public static class ThemeSwatches
             BorderBrush = isActive ? (Brush)Application.Current.Resources["Gold"]
                                     : (Brush)Application.Current.Resources["BgPanel2"],
             Background = (Brush)Application.Current.Resources["BgPanel2"],
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
             Child = stack,
         };
         // This cast needs the "Gold" resource to be a SolidColorBrush. Any other brush type throws

@@ -18,7 +18,7 @@ public partial class UpdateWindow : Window
 
         var s = AppState.Current;
         HeadlineText.Text = s.T("Update.Title");
-        VersionLine.Text = s.T("Update.Message", new object[] { update.Version ?? "?", "1.0.40" });
+        VersionLine.Text = s.T("Update.Message", update.Version ?? "?", VersionInfo.Current);
         InstallBtn.Content = s.T("Update.Install");
         LaterBtn.Content = s.T("Update.Later");
         ChangelogTitle.Text = s.T("Update.Changelog");
